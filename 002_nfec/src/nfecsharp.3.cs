@@ -3,15 +3,11 @@ using System.IO;
 using System.Xml;
 using System.Text;
 using Microsoft.Win32;
-using nfec.nfeconsultagc;
-using nfec.nfeconsultach;
-using nfec.nfeconsultast;
 using nfec.recepcaolotenfe;
 using nfec.consSitNFe;
 using nfec.nfestatusservico;
 using nfec.inutilizanfe;
 using nfec.consultanfedest;
-using nfec.envioEmailNFe;
 using nfec.servicoDPEC;
 
 using System.Security.Cryptography.X509Certificates;

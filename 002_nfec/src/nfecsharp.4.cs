@@ -376,8 +376,8 @@ namespace nfec
                                 if (xnlmprot.Item(r).InnerXml.IndexOf("<chNFe>" + chNFe + "</chNFe>") > 0) protNFe = xnlmprot.Item(r);
 
                             string dadosProtocolo = protNFe.InnerXml;
-                            if (util.RetornaValorTag(protNFe.InnerXml, "cStat") != "100")
-                                retorno += util.MostrarMensagem("Arquivo de Distribuição não autorizado.\r\n" + util.RetornaValorTag(protNFe.InnerXml, "xMotivo"), "Distribuição NF-e", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                            if (RetornaValorTag(protNFe.InnerXml, "cStat") != "100")
+                                retorno += util.MostrarMensagem("Arquivo de Distribuição não autorizado.\r\n" + RetornaValorTag(protNFe.InnerXml, "xMotivo"), "Distribuição NF-e", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                             else
                             {
                                 p = p + @"\arquivos\procNFe\20" + chNFe.Substring(2, 4) + "\\";
@@ -501,7 +501,7 @@ namespace nfec
             return util.ValidaAssinatura(path, 1);
         }
 
-        private string RetornaValorTag(string xml, string tag)
+        private static string RetornaValorTag(string xml, string tag)
         {
             Regex reValor = new Regex("<" + tag + @"\b[^>]*>(.*?)</" + tag + ">");
             Match achaValor = reValor.Match(xml);
