@@ -58,10 +58,20 @@ namespace exemplo
                 }
             };
             fechaJanelas.Start();
-            object retorno = metodo.Invoke(metodo.IsStatic ? null : new nfec.nfecsharp(), valores);
-            fechaJanelas.Stop();
-            Console.WriteLine(retorno);
-            return 0;
+            try
+            {
+                Console.WriteLine(metodo.Invoke(metodo.IsStatic ? null : new nfec.nfecsharp(), valores));
+                return 0;
+            }
+            catch (TargetInvocationException erro)
+            {
+                Console.Error.WriteLine("Erro: " + erro.InnerException.GetType().Name + ": " + erro.InnerException.Message);
+                return 2;
+            }
+            finally
+            {
+                fechaJanelas.Stop();
+            }
         }
 
         static object Converte(string texto, Type tipo)
