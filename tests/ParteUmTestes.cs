@@ -2,6 +2,7 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using BACKUP_ARQUIVOS_DALSAFEN;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Testes
@@ -52,6 +53,7 @@ namespace Testes
         public void RegistroGuardaLeListaEApagaValores()
         {
             const string chave = "nfec-teste-registro";
+            Registry.CurrentUser.DeleteSubKeyTree(chave, false);
             Assert.Equal("", RegistroWindows.LerValorDaChave(chave, "Campo"));
             Assert.Null(RegistroWindows.LerTodoValorDaChave(chave));
 
