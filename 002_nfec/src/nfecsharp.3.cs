@@ -390,7 +390,7 @@ namespace nfec
 
                         if (File.Exists(pathLoteInuAssinado)) {
                             util objNFe = new util();
-                            retorno = objNFe.NfeInutilizacao(HKCU.GetValue("NoSerieCertificado").ToString(), HKCU.GetValue("NfeInutilizacao").ToString(), pathLoteInuAssinado, HKCU.GetValue("AtivaTrace").ToString() == "1");
+                            retorno = objNFe.NfeInutilizacao(util.ParametroConfig("NoSerieCertificado", "xxx"), util.ParametroConfig("NfeInutilizacao", ""), pathLoteInuAssinado, util.ParametroConfig("AtivaTrace", "0") == "1");
                         } else {
                             retorno = "Arquivo assinado não localizado.\r\n" + pathLoteInuAssinado;
                             retorno += util.MostrarMensagem(retorno, "NF-e", MessageBoxButtons.OK, MessageBoxIcon.Warning);

@@ -130,11 +130,11 @@ namespace nfec
                 util u = new util();
 
                 retorno = u.NfeCancelamento(
-                    atkey.GetValue("Ambiente").ToString(),
-                    atkey.GetValue("NoSerieCertificado").ToString(),
-                    atkey.GetValue("NfeCancelamento").ToString(),
-                    (atkey.GetValue("PathPrincipal").ToString() == string.Empty ? Application.StartupPath : atkey.GetValue("PathPrincipal").ToString()) + "\\nfe\\arquivos\\assinado\\" + chNFe + "-ped-can-assinado.xml",
-                    atkey.GetValue("AtivaTrace").ToString() == "1");
+                    util.ParametroConfig("Ambiente", ""),
+                    util.ParametroConfig("NoSerieCertificado", "xxx"),
+                    util.ParametroConfig("NfeCancelamento", ""),
+                    util.ParametroConfig("PathPrincipal", Application.StartupPath) + "\\nfe\\arquivos\\assinado\\" + chNFe + "-ped-can-assinado.xml",
+                    util.ParametroConfig("AtivaTrace", "0") == "1");
 
                 return retorno;
             }
@@ -505,7 +505,7 @@ namespace nfec
         {
             Regex reValor = new Regex("<" + tag + @"\b[^>]*>(.*?)</" + tag + ">");
             Match achaValor = reValor.Match(xml);
-            return achaValor.Value.Replace("</" + tag + ">", string.Empty).Replace("<" + tag + ">", string.Empty).Trim();
+            return achaValor.Groups[1].Value.Trim();
         }
     }
 }

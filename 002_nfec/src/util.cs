@@ -363,7 +363,7 @@ namespace nfec
                 MessageBox.Show(dados.DocumentElement.OuterXml, "Envio de Msg - " + ws.GetType().Name);
             XmlNode resultado = operacao(dados.DocumentElement);
             ws.Dispose();
-            string xmlResp = resultado.InnerXml == string.Empty ? resultado.InnerText : resultado.InnerXml;
+            string xmlResp = resultado.FirstChild is XmlText ? resultado.InnerText : resultado.OuterXml;
             if (trace)
                 MessageBox.Show(xmlResp, "Retorno de Msg - " + ws.GetType().Name);
 
