@@ -62,7 +62,7 @@ if desatualizado "$NFEDEL" "$RAIZ/stubs/nfedel"; then
     compila nfedel gcc -shared -fPIC -o "$NFEDEL" "$RAIZ/stubs/nfedel/nfedel.c"
 fi
 
-if ! certmgr -list -c My 2>/dev/null | grep -qi "$SERIE"; then
+if ! grep -qi "$SERIE" <<<"$(certmgr -list -c My 2>/dev/null)"; then
     TMPCERT="$(mktemp -d)"
     openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -set_serial "0x$SERIE" -subj "/CN=NFEC EXEMPLO" \
         -keyout "$TMPCERT/chave.pem" -out "$TMPCERT/certificado.pem" 2>/dev/null
