@@ -4,11 +4,7 @@
 # "N passed, N failed".
 set -euo pipefail
 raiz="$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)"
-pacotes="mono-devel libmono-system-windows-forms4.0-cil libmono-system-web-services4.0-cil xvfb xauth openssl gcc python3-aiosmtpd"
-if ! dpkg -s $pacotes >/dev/null 2>&1; then
-    apt-get update -qq
-    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $pacotes >/dev/null
-fi
+bash "$raiz/tests/instala.sh"
 
 dotnet build -nologo -v q "$raiz/stubs/sefaz/sefaz.csproj"
 dotnet build -nologo -v q "$raiz/002_nfec/exemplo/exemplo.csproj"

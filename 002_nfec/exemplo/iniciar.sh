@@ -1,9 +1,11 @@
 #!/usr/bin/env bash
 # Starts the example host: bash 002_nfec/exemplo/iniciar.sh <Metodo> [argumentos...]
-# Builds what is missing or stale, makes the PathPrincipal tree and the test certificate, starts the
-# SEFAZ stand-in (port 8555) and the SMTP server (port 8025) when they are not running, then runs
-# exemplo.exe, which applies nfe.txt to HKCU\nfe and calls nfecsharp.<Metodo>.
+# Installs the Debian packages that are missing, builds what is missing or stale, makes the
+# PathPrincipal tree and the test certificate, starts the SEFAZ stand-in (port 8555) and the SMTP
+# server (port 8025) when they are not running, then runs exemplo.exe, which applies nfe.txt to
+# HKCU\nfe and calls nfecsharp.<Metodo>.
 set -euo pipefail
+bash "$(dirname "${BASH_SOURCE[0]}")/../../tests/instala.sh"
 
 RAIZ="$(cd "$(dirname "${BASH_SOURCE[0]}")/../.." && pwd)"
 EXEMPLO="$RAIZ/002_nfec/exemplo"
