@@ -93,6 +93,11 @@ namespace Testes
             string[] nfe = Autorizada();
             Assert.StartsWith("101-", Sem(() => new nfecsharp().NfeCancelamento(nfe[0], nfe[1], "Venda desfeita pelo cliente")));
             Assert.StartsWith("101-", Sem(() => new nfecsharp().NfeConsulta(nfe[0])));
+            string retorno = null;
+            var dialogos = Ambiente.Dialogos(() => retorno = new nfecsharp().DistribuicaoNFe(nfe[0]));
+            Assert.StartsWith("Arquivo de Distribuição não autorizado.", retorno);
+            Assert.Single(dialogos);
+            Assert.False(File.Exists(Arquivo("nfe/arquivos/procNFe/202403/" + nfe[0] + "-procNFe.xml")));
         }
 
         [Fact]
@@ -104,6 +109,7 @@ namespace Testes
             XmlElement proc = Carregar(Arquivo("nfe/arquivos/procNFe/202403/Cancelamento-" + nfe[0] + "-procEventoNfe.xml")).DocumentElement;
             Assert.Equal(nfe[1], proc["evento"]["infEvento"]["detEvento"]["nProt"].InnerText);
             Assert.Equal(retorno.Substring(retorno.Length - 15), proc["retEvento"]["infEvento"]["nProt"].InnerText);
+            Assert.StartsWith("Falha no cancelamento.", Sem(() => new nfecsharp().NfeCancelamentoEvento("2", Desconhecida, "1", "135240000000001", "Cancelamento de nota que nao existe")));
         }
 
         [Fact]
@@ -127,11 +133,16 @@ namespace Testes
         [Fact]
         public void ConsultaCadastroDevolveOCadastroPedido()
         {
-            XmlElement ret = Xml(Sem(() => new nfecsharp().NfeConsultaCadastro("sp", "44555666000170")));
+            Autorizada();
+            XmlElement ret = Xml(Sem(() => new nfecsharp().NfeConsultaCadastro("sp", Ambiente.CNPJ)));
             Assert.Equal("111", ret["infCons"]["cStat"].InnerText);
             Assert.Equal("SP", ret["infCons"]["UF"].InnerText);
-            Assert.Equal("44555666000170", ret["infCons"]["infCad"]["CNPJ"].InnerText);
-            Assert.True(File.Exists(Arquivo("nfe/retornos/44555666000170-cad.xml")));
+            Assert.Equal("Emitente Teste", ret["infCons"]["infCad"]["xNome"].InnerText);
+            Assert.Equal("123456789", ret["infCons"]["infCad"]["IE"].InnerText);
+            Assert.True(File.Exists(Arquivo("nfe/retornos/" + Ambiente.CNPJ + "-cad.xml")));
+            ret = Xml(Sem(() => new nfecsharp().NfeConsultaCadastro("SP", "99999999000191")));
+            Assert.Equal("259", ret["infCons"]["cStat"].InnerText);
+            Assert.Null(ret["infCons"]["infCad"]);
         }
 
         [Fact]

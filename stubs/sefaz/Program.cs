@@ -259,16 +259,25 @@ namespace sefaz
             {
                 throw new Exception("Lote sem NFe");
             }
-            string nRec = NovoNumero();
-            Gravar(Caminho("lote", nRec + ".txt"), string.Join("\n", chaves) + "\n");
+            bool sinc = Valor(pedido, "indSinc") == "1";
 
             XmlElement ret = Raiz(resultado, "retEnviNFe", pedido);
             Novo(ret, "tpAmb", TpAmb(pedido));
             Novo(ret, "verAplic", VERAPLIC);
-            Novo(ret, "cStat", "103");
-            Novo(ret, "xMotivo", "Lote recebido com sucesso");
+            Novo(ret, "cStat", sinc ? "104" : "103");
+            Novo(ret, "xMotivo", sinc ? "Lote processado" : "Lote recebido com sucesso");
             Novo(ret, "cUF", chaves[0].Substring(0, 2));
             Novo(ret, "dhRecbto", Agora());
+            if (sinc)
+            {
+                foreach (string chave in chaves)
+                {
+                    ProtNFe(ret, Versao(pedido), TpAmb(pedido), chave);
+                }
+                return;
+            }
+            string nRec = NovoNumero();
+            Gravar(Caminho("lote", nRec + ".txt"), string.Join("\n", chaves) + "\n");
             XmlElement infRec = Novo(ret, "infRec");
             Novo(infRec, "nRec", nRec);
             Novo(infRec, "tMed", "1");
@@ -287,7 +296,7 @@ namespace sefaz
             Novo(ret, "nRec", nRec);
             Novo(ret, "cStat", lote == null ? "106" : "104");
             Novo(ret, "xMotivo", lote == null ? "Lote nao localizado" : "Lote processado");
-            Novo(ret, "cUF", chaves.Length > 0 ? chaves[0].Substring(0, 2) : Valor(pedido, "cUF") ?? "35");
+            Novo(ret, "cUF", chaves.Length > 0 ? chaves[0].Substring(0, 2) : Valor(Filho(Filho(pedido.OwnerDocument.DocumentElement, "Header"), "nfeCabecMsg"), "cUF"));
             Novo(ret, "dhRecbto", Agora());
             foreach (string chave in chaves)
             {
@@ -313,13 +322,16 @@ namespace sefaz
             {
                 ProtNFe(ret, Versao(pedido), TpAmb(pedido), chave);
             }
+            if (cancelada)
+            {
+                ret.AppendChild(Importar(ret, Ler(Caminho("canc", chave))));
+            }
         }
 
         static void Inutilizar(XmlElement pedido, XmlElement resultado)
         {
-            XmlElement infPed = Filho(pedido, "infInut") ?? pedido;
+            XmlElement infPed = Filho(pedido, "infInut");
             string nProt = NovoNumero();
-            Gravar(Caminho("inut", nProt + ".xml"), pedido.OuterXml);
 
             XmlElement ret = Raiz(resultado, "retInutNFe", pedido);
             XmlElement inf = Novo(ret, "infInut");
@@ -337,7 +349,7 @@ namespace sefaz
 
         static void Cancelar(XmlElement pedido, XmlElement resultado)
         {
-            XmlElement infPed = Filho(pedido, "infCanc") ?? pedido;
+            XmlElement infPed = Filho(pedido, "infCanc");
             string chave = Valor(infPed, "chNFe") ?? "";
             bool conhecida = Conhecida(chave);
 
@@ -352,9 +364,8 @@ namespace sefaz
             Novo(inf, "dhRecbto", Agora());
             if (conhecida)
             {
-                string nProt = NovoNumero();
-                Gravar(Caminho("canc", chave), nProt + "\n" + pedido.OuterXml + "\n");
-                Novo(inf, "nProt", nProt);
+                Novo(inf, "nProt", NovoNumero());
+                Gravar(Caminho("canc", chave), ret.OuterXml);
             }
         }
 
@@ -373,17 +384,10 @@ namespace sefaz
             Novo(ret, "xMotivo", "Lote de Evento Processado");
             foreach (XmlElement evento in eventos)
             {
-                XmlElement infPed = Filho(evento, "infEvento") ?? evento;
+                XmlElement infPed = Filho(evento, "infEvento");
                 string chave = Valor(infPed, "chNFe") ?? "";
                 string tpEvento = Valor(infPed, "tpEvento") ?? "";
-                string nSeq = Valor(infPed, "nSeqEvento") ?? "1";
-                string nProt = NovoNumero();
-                Gravar(Caminho("evento", Seguro(chave) + "_" + Seguro(tpEvento) + "_" + Seguro(nSeq) + ".xml"),
-                    "<!-- nProt " + nProt + " -->\n" + evento.OuterXml + "\n");
-                if (tpEvento == "110111")
-                {
-                    Gravar(Caminho("canc", Seguro(chave)), nProt + "\n" + evento.OuterXml + "\n");
-                }
+                bool conhecida = Conhecida(chave);
 
                 XmlElement retEvento = Novo(ret, "retEvento");
                 string versao = evento.GetAttribute("versao");
@@ -392,50 +396,69 @@ namespace sefaz
                 Novo(inf, "tpAmb", TpAmb(infPed));
                 Novo(inf, "verAplic", VERAPLIC);
                 Novo(inf, "cOrgao", Valor(infPed, "cOrgao") ?? "91");
-                Novo(inf, "cStat", "135");
-                Novo(inf, "xMotivo", "Evento registrado e vinculado a NF-e");
+                Novo(inf, "cStat", conhecida ? "135" : "217");
+                Novo(inf, "xMotivo", conhecida ? "Evento registrado e vinculado a NF-e" : NAO_CONSTA);
                 Novo(inf, "chNFe", chave);
                 Novo(inf, "tpEvento", tpEvento);
                 XmlElement det = Filho(infPed, "detEvento");
                 Novo(inf, "xEvento", det == null ? "" : Valor(det, "descEvento") ?? "");
-                Novo(inf, "nSeqEvento", nSeq);
+                Novo(inf, "nSeqEvento", Valor(infPed, "nSeqEvento") ?? "1");
                 Novo(inf, "dhRegEvento", Agora());
-                Novo(inf, "nProt", nProt);
+                if (!conhecida)
+                {
+                    continue;
+                }
+                Novo(inf, "nProt", NovoNumero());
+                if (tpEvento == "110111")
+                {
+                    Gravar(Caminho("canc", chave), "<procEventoNFe versao=\"1.00\" xmlns=\"" + NS + "\">" + evento.OuterXml + retEvento.OuterXml + "</procEventoNFe>");
+                }
+                else if (tpEvento.StartsWith("2102"))
+                {
+                    // cSitConf: 1 confirmacao, 2 desconhecimento, 3 operacao nao realizada, 4 ciencia.
+                    Gravar(Caminho("manif", chave), (Array.IndexOf(new[] { "210200", "210220", "210240", "210210" }, tpEvento) + 1).ToString());
+                }
             }
         }
 
         static void ConsultarCadastro(XmlElement pedido, XmlElement resultado)
         {
-            XmlElement infPed = Filho(pedido, "infCons") ?? pedido;
+            XmlElement infPed = Filho(pedido, "infCons");
             string uf = Valor(infPed, "UF") ?? "";
-            string campo = "CNPJ";
-            foreach (string nome in new[] { "CNPJ", "CPF", "IE" })
-            {
-                if (Valor(infPed, nome) != null)
-                {
-                    campo = nome;
-                    break;
-                }
-            }
-            string valor = Valor(infPed, campo) ?? "";
+            string cnpj = Valor(infPed, "CNPJ") ?? "";
             string cUF;
             codigosUF.TryGetValue(uf.ToUpperInvariant(), out cUF);
+            // The emitter or destinatario of the last NF-e received that names the CNPJ.
+            List<Documento> docs = DocumentosDe(cnpj, false);
+            XmlElement quem = null;
+            if (docs.Count > 0)
+            {
+                quem = Filho(docs[docs.Count - 1].Inf, "emit");
+                quem = Valor(quem, "CNPJ") == cnpj ? quem : Filho(docs[docs.Count - 1].Inf, "dest");
+            }
 
             XmlElement ret = Raiz(resultado, "retConsCad", pedido);
             XmlElement inf = Novo(ret, "infCons");
             Novo(inf, "verAplic", VERAPLIC);
-            Novo(inf, "cStat", "111");
-            Novo(inf, "xMotivo", "Consulta cadastro com uma ocorrencia");
+            Novo(inf, "cStat", quem != null ? "111" : "259");
+            Novo(inf, "xMotivo", quem != null ? "Consulta cadastro com uma ocorrencia" : "Rejeicao: CNPJ da consulta nao cadastrado como contribuinte na UF");
             Novo(inf, "UF", uf);
-            Novo(inf, campo, valor);
+            Novo(inf, "CNPJ", cnpj);
             Novo(inf, "dhCons", Agora());
             Novo(inf, "cUF", cUF ?? "");
+            if (quem == null)
+            {
+                return;
+            }
             XmlElement cad = Novo(inf, "infCad");
-            Novo(cad, "IE", campo == "IE" ? valor : "ISENTO");
-            Novo(cad, campo == "CPF" ? "CPF" : "CNPJ", campo == "IE" ? "00000000000000" : valor);
-            Novo(cad, "UF", uf);
+            if (Valor(quem, "IE") != null)
+            {
+                Novo(cad, "IE", Valor(quem, "IE"));
+            }
+            Novo(cad, "CNPJ", cnpj);
+            Novo(cad, "UF", Valor(Filho(quem, quem.LocalName == "emit" ? "enderEmit" : "enderDest"), "UF"));
             Novo(cad, "cSit", "1");
-            Novo(cad, "xNome", "CONTRIBUINTE " + valor);
+            Novo(cad, "xNome", Valor(quem, "xNome"));
         }
 
         static void Distribuir(XmlElement pedido, XmlElement resultado)
@@ -447,7 +470,6 @@ namespace sefaz
             long ultNSU = 0;
             XmlElement dist = Filho(pedido, "distNSU");
             XmlElement cons = Filho(pedido, "consNSU");
-            XmlElement consCh = Filho(pedido, "consChNFe");
             if (dist != null)
             {
                 long.TryParse(Valor(dist, "ultNSU"), out ultNSU);
@@ -463,17 +485,13 @@ namespace sefaz
                     ultNSU = achados[achados.Count - 1].NSU;
                 }
             }
-            else if (cons != null || consCh != null)
+            else if (cons != null)
             {
-                long nsu = -1;
-                if (cons != null)
-                {
-                    long.TryParse(Valor(cons, "NSU"), out nsu);
-                }
-                string ch = consCh == null ? null : Valor(consCh, "chNFe");
+                long nsu;
+                long.TryParse(Valor(cons, "NSU"), out nsu);
                 foreach (Documento d in docs)
                 {
-                    if (d.NSU == nsu || d.Chave == ch)
+                    if (d.NSU == nsu)
                     {
                         achados.Add(d);
                         break;
@@ -495,7 +513,9 @@ namespace sefaz
                 XmlElement lote = Novo(ret, "loteDistDFeInt");
                 foreach (Documento d in achados)
                 {
-                    XmlElement zip = Novo(lote, "docZip", Gzip64(Ler(Caminho("nfe", d.Chave + ".xml"))));
+                    XmlDocument proc = Carregar("<nfeProc versao=\"" + d.Inf.GetAttribute("versao") + "\" xmlns=\"" + NS + "\">" + Ler(Caminho("nfe", d.Chave + ".xml")) + "</nfeProc>");
+                    ProtNFe(proc.DocumentElement, d.Inf.GetAttribute("versao"), TpAmb(pedido), d.Chave);
+                    XmlElement zip = Novo(lote, "docZip", Gzip64(proc.OuterXml));
                     zip.SetAttribute("NSU", d.NSU.ToString("D15"));
                     zip.SetAttribute("schema", "procNFe_v3.10.xsd");
                 }
@@ -505,15 +525,27 @@ namespace sefaz
         static void ConsultarDestinatario(XmlElement pedido, XmlElement resultado)
         {
             string cnpj = Valor(pedido, "CNPJ") ?? "";
+            string indNFe = Valor(pedido, "indNFe");
+            bool semProprias = Valor(pedido, "indEmi") == "1";
             long ultNSU;
             long.TryParse(Valor(pedido, "ultNSU"), out ultNSU);
             List<Documento> achados = new List<Documento>();
+            bool mais = false;
             foreach (Documento d in DocumentosDe(cnpj, true))
             {
-                if (d.NSU > ultNSU && achados.Count < 50)
+                string conf = Ler(Caminho("manif", d.Chave)) ?? "0";
+                string emitente = Valor(Filho(d.Inf, "emit"), "CNPJ") ?? "";
+                if (d.NSU <= ultNSU || (indNFe == "1" && "123".Contains(conf)) || (indNFe == "2" && conf != "0")
+                    || (semProprias && cnpj.Length >= 8 && emitente.StartsWith(cnpj.Substring(0, 8))))
                 {
-                    achados.Add(d);
+                    continue;
                 }
+                mais = achados.Count == 50;
+                if (mais)
+                {
+                    break;
+                }
+                achados.Add(d);
             }
             if (achados.Count > 0)
             {
@@ -526,7 +558,7 @@ namespace sefaz
             Novo(ret, "cStat", achados.Count > 0 ? "138" : "137");
             Novo(ret, "xMotivo", achados.Count > 0 ? "Documento localizado para o destinatario" : "Nenhum documento localizado para o destinatario");
             Novo(ret, "dhResp", Agora());
-            Novo(ret, "indCont", "0");
+            Novo(ret, "indCont", mais ? "1" : "0");
             Novo(ret, "ultNSU", ultNSU.ToString("D15"));
             foreach (Documento d in achados)
             {
@@ -536,14 +568,14 @@ namespace sefaz
                 res.SetAttribute("NSU", d.NSU.ToString("D15"));
                 Novo(res, "chNFe", d.Chave);
                 XmlElement emit = Filho(d.Inf, "emit");
-                Novo(res, "CNPJ", Valor(emit, "CNPJ") ?? Valor(emit, "CPF") ?? "");
+                Novo(res, "CNPJ", Valor(emit, "CNPJ") ?? "");
                 Novo(res, "xNome", Valor(emit, "xNome") ?? "");
                 Novo(res, "dEmi", dhEmi.Length >= 10 ? dhEmi.Substring(0, 10) : dhEmi);
                 Novo(res, "tpNF", Valor(d.Ide, "tpNF") ?? "1");
                 Novo(res, "vNF", total == null ? "0.00" : Valor(Filho(total, "ICMSTot"), "vNF") ?? "0.00");
                 Novo(res, "dhRecbto", Autorizar(d.Chave)[1]);
                 Novo(res, "cSitNFe", File.Exists(Caminho("canc", d.Chave)) ? "3" : "1");
-                Novo(res, "cSitConf", "0");
+                Novo(res, "cSitConf", Ler(Caminho("manif", d.Chave)) ?? "0");
             }
         }
 
@@ -576,7 +608,7 @@ namespace sefaz
             string dh = Agora();
             Gravar(Caminho("dpec", nReg + ".txt"), dh + "\n");
             Gravar(Caminho("dpec", nReg + ".xml"), pedido.OuterXml);
-            XmlElement infPed = Filho(pedido, "infDPEC") ?? pedido;
+            XmlElement infPed = Filho(pedido, "infDPEC");
             foreach (XmlElement res in Filhos(infPed, "resNFe"))
             {
                 string chave = Valor(res, "chNFe") ?? "";
@@ -655,7 +687,7 @@ namespace sefaz
                 }
                 XmlElement emit = Filho(inf, "emit");
                 XmlElement dest = Filho(inf, "dest");
-                bool doEmitente = !soDestino && (Valor(emit, "CNPJ") == quem || Valor(emit, "CPF") == quem);
+                bool doEmitente = !soDestino && Valor(emit, "CNPJ") == quem;
                 bool doDestino = Valor(dest, "CNPJ") == quem || Valor(dest, "CPF") == quem;
                 if (doEmitente || doDestino)
                 {
