@@ -45,8 +45,8 @@ namespace Testes
             File.WriteAllBytes(Path.Combine(Pasta, "logo.bmp"), new byte[] { 66, 77 });
 
             RemoverCertificado();
-            Executar("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout chave.pem -out cert.pem -days 10 -set_serial 0x" + Serie + " -subj /CN=NFEC-TESTES");
-            Executar("openssl", "pkcs12 -export -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -passout pass:1234 -inkey chave.pem -in cert.pem -out cert.pfx");
+            Executar("openssl", "req -x509 -key " + Path.Combine(Raiz, "tests/chave.pem") + " -out cert.pem -days 10 -set_serial 0x" + Serie + " -subj /CN=NFEC-TESTES");
+            Executar("openssl", "pkcs12 -export -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -passout pass:1234 -inkey " + Path.Combine(Raiz, "tests/chave.pem") + " -in cert.pem -out cert.pfx");
             Executar("certmgr", "-add -c -p 1234 My cert.pfx");
 
             Configurar();

@@ -66,10 +66,10 @@ fi
 
 if ! grep -qi "$SERIE" <<<"$(certmgr -list -c My 2>/dev/null)"; then
     TMPCERT="$(mktemp -d)"
-    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -set_serial "0x$SERIE" -subj "/CN=NFEC EXEMPLO" \
-        -keyout "$TMPCERT/chave.pem" -out "$TMPCERT/certificado.pem" 2>/dev/null
+    openssl req -x509 -key "$RAIZ/tests/chave.pem" -days 3650 -set_serial "0x$SERIE" -subj "/CN=NFEC EXEMPLO" \
+        -out "$TMPCERT/certificado.pem" 2>/dev/null
     openssl pkcs12 -export -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -passout "pass:$SENHA" \
-        -inkey "$TMPCERT/chave.pem" -in "$TMPCERT/certificado.pem" -out "$TMPCERT/certificado.pfx"
+        -inkey "$RAIZ/tests/chave.pem" -in "$TMPCERT/certificado.pem" -out "$TMPCERT/certificado.pfx"
     certmgr -add -c -p "$SENHA" My "$TMPCERT/certificado.pfx" </dev/null >/dev/null
     rm -rf "$TMPCERT"
 fi
