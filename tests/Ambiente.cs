@@ -125,8 +125,9 @@ namespace Testes
 
         /// <summary>
         /// Calls GeraNFe as the host does, with a new number each time; returns "NFe" + key.
+        /// ajustar may change ide, dest, transp and infAdic before the call.
         /// </summary>
-        public string GeraNFe(bool assinar)
+        public string GeraNFe(bool assinar, Action<string[], string[], string[], string[]> ajustar = null)
         {
             int n = Interlocked.Increment(ref numero);
             string[] ide = Campos(40, "");
@@ -144,8 +145,11 @@ namespace Testes
             for (int i = 19; i <= 25; i++)
                 total[i] = "";
             total[13] = "21";
+            string[] transp = Campos(28, ""), infAdic = Campos(7, "");
+            if (ajustar != null)
+                ajustar(ide, dest, transp, infAdic);
             string resultado = null;
-            Assert.Empty(Dialogos(() => resultado = new nfec.nfecsharp().GeraNFe(ide, emit, dest, detProd, total, Campos(28, ""), Campos(7, ""), Campos(7, ""), new[] { "" }, assinar)));
+            Assert.Empty(Dialogos(() => resultado = new nfec.nfecsharp().GeraNFe(ide, emit, dest, detProd, total, transp, Campos(7, ""), infAdic, new[] { "" }, assinar)));
             return resultado;
         }
 

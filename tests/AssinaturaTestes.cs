@@ -1,5 +1,6 @@
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
+using System.Windows.Forms;
 using System.Xml;
 using BACKUP_ARQUIVOS_DALSAFEN;
 using nfec;
@@ -112,12 +113,33 @@ namespace Testes
 
             Assert.Equal("OK", new nfecsharp().ValidarArquivoXML(bom, "teste.xsd", false));
             Assert.Equal("## 1. 'cNF': Codigo numerico que compoe a chave de acesso\r\n", new nfecsharp().ValidarArquivoXML(ruim, "teste.xsd", false));
+
+            // With PathPrincipal empty every folder is taken from the application's.
+            string aplicacao = Path.Combine(Application.StartupPath, "nfe");
+            Directory.CreateDirectory(Path.Combine(aplicacao, "retornos"));
+            Directory.CreateDirectory(Path.Combine(aplicacao, "schemas"));
+            File.WriteAllText(Path.Combine(aplicacao, "schemas/teste.xsd"), schema);
+            File.WriteAllText(Path.Combine(aplicacao, "schemas/leiauteNFe_v3.10.xsd"), schema);
+            try
+            {
+                RegistroWindows.GravarValorDaChave("nfe", "PathPrincipal", "");
+                string retorno = null;
+                Assert.Empty(Ambiente.Dialogos(() => retorno = new nfecsharp().ValidarArquivoXML(ruim, "teste.xsd", false)));
+                Assert.Equal("## 1. 'cNF': Codigo numerico que compoe a chave de acesso\r\n", retorno);
+            }
+            finally
+            {
+                ambiente.Configurar();
+                Directory.Delete(aplicacao, true);
+            }
         }
 
         [Fact]
         public void GerarLoteJuntaAsNotasERenomeiaAsAssinadas()
         {
             string primeira = Assinado(ambiente.GeraNFe(true)), segunda = Assinado(ambiente.GeraNFe(true));
+            // The second one as another program may leave it, with the declaration on a line of its own.
+            File.WriteAllText(segunda, File.ReadAllText(segunda).Replace(Declaracao, Declaracao + "\r\n"));
             string faltando = Path.Combine(ambiente.Pasta, "nfe/arquivos/assinado/nao-existe-assinado.xml");
             string retorno = null;
             Assert.Single(Ambiente.Dialogos(() => retorno = new nfecsharp().GerarLote(primeira + ";" + faltando + ";" + segunda + ";", 5)));

@@ -55,7 +55,7 @@ namespace Testes
             string falta = Path.Combine(ambiente.Pasta, "falta.pdf");
             string retorno = null;
             string aviso = Assert.Single(Ambiente.Dialogos(() => retorno = new nfecsharp().EnviaEmail("a@exemplo.com.br; b@exemplo.com.br;", "NF-e 123", "<b>corpo</b>", anexo + ";" + falta)));
-            Assert.Equal("OK", retorno);
+            Assert.Equal("Anexo não encontrado!\r\n" + falta + "OK", retorno);
             Assert.Equal("NF-e: Anexo não encontrado!\r\n" + falta, aviso);
 
             string mensagem = File.ReadAllText(Directory.GetFiles(Path.Combine(ambiente.Maildir, "new")).Single());
@@ -63,6 +63,10 @@ namespace Testes
             Assert.Contains("Subject: NF-e 123", mensagem);
             Assert.Contains("anexo.xml", mensagem);
             Assert.DoesNotContain("falta.pdf", mensagem);
+
+            Assert.Empty(Ambiente.Dialogos(() => retorno = new nfecsharp().EnviaEmail("a@exemplo.com.br", "Sem anexo", "corpo", null)));
+            Assert.Equal("OK", retorno);
+            Assert.Equal(2, Directory.GetFiles(Path.Combine(ambiente.Maildir, "new")).Length);
         }
     }
 }

@@ -57,6 +57,8 @@ namespace Testes
             Assert.Equal("", RegistroWindows.LerValorDaChave(chave, "Campo"));
             Assert.Null(RegistroWindows.LerTodoValorDaChave(chave));
 
+            RegistroWindows.CriarSubChave(chave, "Sub");
+            Assert.Empty(RegistroWindows.LerTodoValorDaChave(chave + "\\Sub"));
             RegistroWindows.CriarChaveRegistro(chave);
             Assert.Empty(RegistroWindows.LerTodoValorDaChave(chave));
             RegistroWindows.GravarValorDaChave(chave, "Campo", "  valor  ");

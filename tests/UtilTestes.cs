@@ -74,6 +74,26 @@ namespace Testes
             Assert.Equal("2.0000", doc.GetElementsByTagName("qCom")[0].InnerText);
             Assert.Equal("21.00", doc.GetElementsByTagName("vNF")[0].InnerText);
             Assert.Empty(Directory.GetFiles(Path.Combine(ambiente.Pasta, "nfe/arquivos/assinado"), nfe + "*"));
+
+            nfe = ambiente.GeraNFe(false, (ide, dest, transp, infAdic) =>
+            {
+                ide[1] = "1234";
+                string[] rural = { "35;35", "2403;2403", "11222333000181;11222333000181", "", "123;456", "04;04", "0;0", "10;11", "" };
+                Array.Copy(rural, 0, ide, 28, rural.Length);
+                dest[21] = "11222333000181"; dest[22] = "Rua B"; dest[25] = "Centro"; dest[26] = "3550308"; dest[27] = "Sao Paulo"; dest[28] = "SP";
+                transp[11] = "P&G"; transp[13] = "1.5;2"; transp[14] = "2;3";
+                infAdic[1] = "Frete & seguro <incluso>";
+            });
+            doc.Load(Path.Combine(ambiente.Pasta, "nfe/arquivos", nfe + ".xml"));
+            Assert.Equal(nfe.Substring(38, 8), doc.GetElementsByTagName("cNF")[0].InnerText);
+            Assert.Equal(2, doc.GetElementsByTagName("refNFP").Count);
+            Assert.Equal("0", doc.GetElementsByTagName("retirada")[0]["nro"].InnerText);
+            XmlNodeList volumes = doc.GetElementsByTagName("vol");
+            Assert.Equal(2, volumes.Count);
+            Assert.Equal("3.000", volumes[1]["pesoB"].InnerText);
+            Assert.Equal("P&G", volumes[0]["marca"].InnerText);
+            Assert.Null(volumes[1]["marca"]);
+            Assert.Equal("Frete & seguro <incluso>", doc.GetElementsByTagName("infCpl")[0].InnerText);
         }
 
         [Fact]
@@ -108,6 +128,12 @@ namespace Testes
                 Assert.StartsWith("Validação - Alerta: Atenção! 2 erro(s) identificado(s).", msg);
                 Assert.Contains("##1. Ambiente configurado inválido", msg);
                 Assert.Contains("##2. Valor inválido para o parametro 'TipoDanfe'", msg);
+
+                ambiente.Configurar();
+                RegistroWindows.GravarValorDaChave("nfe", "CNPJ", "11222333000182");
+                dialogos = Ambiente.Dialogos(() => retorno = new nfecsharp().NfeStatusServico());
+                Assert.Equal("<falha-parametros>", retorno);
+                Assert.Contains("##1. CNPJ (11222333000182) informado na chave de parametros é inválido.", Assert.Single(dialogos));
             }
             finally
             {

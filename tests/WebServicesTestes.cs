@@ -121,6 +121,7 @@ namespace Testes
             XmlElement proc = Carregar(Arquivo("nfe/arquivos/procNFe/202403/110110-" + chave + "-procEventoNfe.xml")).DocumentElement;
             Assert.Equal("Corrige o endereco do destinatario", proc["evento"]["infEvento"]["detEvento"]["xCorrecao"].InnerText);
             Assert.Equal(retorno.Substring(retorno.Length - 15), proc["retEvento"]["infEvento"]["nProt"].InnerText);
+            Assert.Equal("Falha no Envio da Carta de Correção.\r\nMotivo: Rejeicao: Falha no Schema XML", Sem(() => new nfecsharp().GeraCCe(chave, "2", "110110", DhEvento, "Corrige")));
         }
 
         [Fact]

@@ -22,15 +22,15 @@ namespace BACKUP_ARQUIVOS_DALSAFEN
         }
 
         /// <summary>
-        /// When the parent key is missing, only the parent is created and returned, without the new
-        /// subkey; the subkey is created only under an existing parent.
+        /// Creates the subkey, together with its parent when the parent is missing, and returns it
+        /// open.
         /// </summary>
         public static Object CriarSubChave(string NomeDaChave, string NovaSubChave)
         {
             var chave = Registry.CurrentUser.OpenSubKey(NomeDaChave.Trim(), true);
             if (chave == null)
             {
-                chave = Registry.CurrentUser.CreateSubKey(NomeDaChave.Trim());
+                chave = Registry.CurrentUser.CreateSubKey(NomeDaChave.Trim() + "\\" + NovaSubChave.Trim());
             }
             else
             {
@@ -48,8 +48,7 @@ namespace BACKUP_ARQUIVOS_DALSAFEN
             RegistryKey chave = Registry.CurrentUser.OpenSubKey(CaminhoDaChave.Trim(), true);
             if (chave == null)
             {
-                // The path here is used untrimmed, unlike in the open call above.
-                chave = Registry.CurrentUser.CreateSubKey(CaminhoDaChave); ;
+                chave = Registry.CurrentUser.CreateSubKey(CaminhoDaChave.Trim());
                 chave.SetValue(NomeDoCampo, ValorDoCampo.Trim());
             }
             else
@@ -116,7 +115,7 @@ namespace BACKUP_ARQUIVOS_DALSAFEN
             RegistryKey chave = Registry.CurrentUser.OpenSubKey(CaminhoDaChave.Trim(), true);
             if (chave != null)
             {
-                Registry.CurrentUser.DeleteSubKey(CaminhoDaChave);
+                Registry.CurrentUser.DeleteSubKey(CaminhoDaChave.Trim());
             }
             return chave;
         }

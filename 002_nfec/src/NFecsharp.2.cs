@@ -42,7 +42,7 @@ namespace nfec
                 sbCCe.Append("<verEvento>1.00</verEvento>");
                 sbCCe.Append("<detEvento versao=\"1.00\">");
                 sbCCe.Append("  <descEvento>Carta de Correcao</descEvento>");
-                sbCCe.Append("  <xCorrecao>" + xCorrecao.Trim() + "</xCorrecao>");
+                sbCCe.Append("  <xCorrecao>" + System.Security.SecurityElement.Escape(xCorrecao.Trim()) + "</xCorrecao>");
                 // This fixed conditions-of-use text is part of the signed content, so changing it
                 // alters the signature input.
                 sbCCe.Append("  <xCondUso>A Carta de Correcao e disciplinada pelo paragrafo 1o-A do art. 7o do Convenio S/N, de 15 de dezembro de 1970 e pode ser utilizada para regularizacao de erro ocorrido na emissao de documento fiscal, desde que o erro nao esteja relacionado com: I - as variaveis que determinam o valor do imposto tais como: base de calculo, aliquota, diferenca de preco, quantidade, valor da operacao ou da prestacao; II - a correcao de dados cadastrais que implique mudanca do remetente ou do destinatario; III - a data de emissao ou de saida.</xCondUso>");
@@ -66,8 +66,8 @@ namespace nfec
                     {
                         StringBuilder xmlAssinado_conteudo = new StringBuilder();
                         string xmlRetorno = vstruc + @"\nfe\arquivos\CCe\" + chnfe + "-CCe.xml";
-                        System.IO.StreamReader entrada = new System.IO.StreamReader(xmlAssinado);
                         wfile = new System.IO.StreamWriter(xmlRetorno);
+                        System.IO.StreamReader entrada = new System.IO.StreamReader(xmlAssinado);
                         Boolean gravou = true;
                         try
                         {
@@ -116,10 +116,9 @@ Contate o administrador de sistemas.
                                 retXML.Load(vstruc + @"\nfe\retornos\ret-CCe.xml");
                                 XmlNodeList infCCe = retXML.DocumentElement.ChildNodes;
                                 // The seventh child node of the saved return is taken as the event
-                                // result. This relies on ret-CCe.xml keeping a fixed element
-                                // order; a reordered or shorter response picks the wrong node or
-                                // gets null.
-                                XmlNode nó = infCCe.Item(6);
+                                // result. A lot refused whole has none, and its own motive is
+                                // given instead.
+                                XmlNode nó = infCCe.Item(6) ?? retXML.DocumentElement;
                                 procCCe.AppendLine(nó.InnerXml);
                                 procCCe.AppendLine(@"</retEvento>");
                                 procCCe.AppendLine(@"</procEventoNFe>");
@@ -205,7 +204,7 @@ Contate o administrador de sistemas.
                 // xJust is written only when it is non-blank after trimming; otherwise the element
                 // is left out.
                 if (xJust.Trim() != string.Empty)
-                    sbCCe.Append("  <xJust>" + xJust.Trim() + "</xJust>");
+                    sbCCe.Append("  <xJust>" + System.Security.SecurityElement.Escape(xJust.Trim()) + "</xJust>");
                 sbCCe.Append("</detEvento>");
                 sbCCe.Append("</infEvento>");
                 sbCCe.Append("</evento>");
@@ -224,8 +223,8 @@ Contate o administrador de sistemas.
                         // The lot file goes under the "assinado" folder, unlike the correction
                         // letter's CCe folder.
                         string xmlRetorno = vstruc + @"\nfe\arquivos\assinado\ConfRecebto\" + chnfe + "-ConfRecebto.xml";
-                        System.IO.StreamReader entrada = new System.IO.StreamReader(xmlAssinado);
                         wfile = new System.IO.StreamWriter(xmlRetorno);
+                        System.IO.StreamReader entrada = new System.IO.StreamReader(xmlAssinado);
                         Boolean gravou = true;
                         try
                         {

@@ -55,7 +55,7 @@ namespace nfec
                         writer.WriteLine("<infNFe Id=\"" + NFe + "\" versao=\"" + key.GetValue("VerProc") + "\">");
                         writer.WriteLine("\t\t<ide>");
                         writer.WriteLine("\t\t    <cUF>" + util.CodUFIBGE(key.GetValue("UnidadeFederada").ToString()).ToString() + "</cUF>");
-                        writer.WriteLine("\t\t\t<cNF>" + string.Format("{0:D9}", ide[1]) + "</cNF>");
+                        writer.WriteLine("\t\t\t<cNF>" + string.Format("{0:D8}", Convert.ToInt32(ide[1])) + "</cNF>");
                         writer.WriteLine("\t\t\t<natOp>" + util.LimpaTexto(ide[2]) + "</natOp>");
                         writer.WriteLine("\t\t\t<indPag>" + ide[3] + "</indPag>");
                         writer.WriteLine("\t\t\t<mod>" + ide[4] + "</mod>");
@@ -117,13 +117,13 @@ namespace nfec
                                     writer.WriteLine("      <refNFP>");
                                     writer.WriteLine("        <cUF>" + rural_cUF[i] + "</cUF>");
                                     writer.WriteLine("        <AAMM>" + rural_AAMM[i] + "</AAMM>");
-                                    if (!string.IsNullOrEmpty(rural_CNPJ[i])) writer.WriteLine("        <CNPJ>" + rural_CNPJ[i] + "</CNPJ>");
-                                    if (!string.IsNullOrEmpty(rural_CPF[i])) writer.WriteLine("        <CPF>" + rural_CPF[i] + "</CPF>");
+                                    if (i < rural_CNPJ.Length && !string.IsNullOrEmpty(rural_CNPJ[i])) writer.WriteLine("        <CNPJ>" + rural_CNPJ[i] + "</CNPJ>");
+                                    if (i < rural_CPF.Length && !string.IsNullOrEmpty(rural_CPF[i])) writer.WriteLine("        <CPF>" + rural_CPF[i] + "</CPF>");
                                     writer.WriteLine("        <IE>" + rural_IE[i] + "</IE>");
                                     writer.WriteLine("        <mod>" + rural_Mod[i] + "</mod>");
                                     writer.WriteLine("        <serie>" + rural_Serie[i] + "</serie>");
                                     writer.WriteLine("        <nNF>" + rural_Numero[i] + "</nNF>");
-                                    if (!string.IsNullOrEmpty(cte_refcte[i])) writer.WriteLine("        <refCTe>" + cte_refcte[i] + "</refCTe>");
+                                    if (i < cte_refcte.Length && !string.IsNullOrEmpty(cte_refcte[i])) writer.WriteLine("        <refCTe>" + cte_refcte[i] + "</refCTe>");
                                     writer.WriteLine("      </refNFP>");
                                     writer.WriteLine("</NFref>");
                                 }
@@ -161,7 +161,7 @@ namespace nfec
                         writer.WriteLine("\t\t<emit>");
                         writer.WriteLine("\t\t\t<CNPJ>" + util.LimpaTexto(key.GetValue("CNPJ").ToString()) + "</CNPJ>");
                         writer.WriteLine("\t\t\t<xNome>" + util.CortaTexto(util.LimpaTexto(emit[0]), 60) + "</xNome>");
-                        writer.WriteLine("\t\t\t<xFant>" + util.CortaTexto(emit[1], 60) + "</xFant>");
+                        writer.WriteLine("\t\t\t<xFant>" + System.Security.SecurityElement.Escape(util.CortaTexto(emit[1], 60)) + "</xFant>");
                         writer.WriteLine("\t\t\t\t<enderEmit>");
                         writer.WriteLine("\t\t\t\t\t<xLgr>" + util.CortaTexto(util.LimpaTexto(emit[2]), 60) + "</xLgr>");
                         if (emit[3] == string.Empty) writer.WriteLine("\t\t\t\t\t<nro>0</nro>"); else writer.WriteLine("\t\t\t\t\t<nro>" + emit[3] + "</nro>");
@@ -219,7 +219,7 @@ namespace nfec
                         if (!string.IsNullOrEmpty(dest[40])) writer.WriteLine("          <IM>" + util.LimpaTexto(dest[40]) + "</IM>");
                         if (!string.IsNullOrEmpty(dest[20])) writer.WriteLine("\t\t\t<email>" + util.CortaTexto(dest[20], 60) + "</email>");
                         writer.WriteLine("\t\t</dest>");
-                        if (!string.IsNullOrEmpty(dest[23]))
+                        if (!string.IsNullOrEmpty(dest[22]))
                         {
                             writer.WriteLine("\t\t<retirada>");
                             if (util.LimpaTexto(dest[21]).Length > 11) writer.WriteLine("\t\t\t<CNPJ>" + util.LimpaTexto(dest[21]) + "</CNPJ>");
@@ -267,7 +267,7 @@ namespace nfec
                             if (detProd[i, 1].Length == 8 || detProd[i, 1].Length == 12 || detProd[i, 1].Length == 13 || detProd[i, 1].Length == 14)
                                 writer.WriteLine("\t\t\t\t<cEAN>" + detProd[i, 1] + "</cEAN>");
                             else writer.WriteLine("\t\t\t\t<cEAN></cEAN>");
-                            writer.WriteLine("\t\t\t\t<xProd>" + util.CortaTexto(detProd[i, 2], 120).Trim() + "</xProd>");
+                            writer.WriteLine("\t\t\t\t<xProd>" + System.Security.SecurityElement.Escape(util.CortaTexto(detProd[i, 2], 120).Trim()) + "</xProd>");
                             writer.WriteLine("\t\t\t\t<NCM>" + util.CortaTexto(util.LimpaTexto(detProd[i, 3]), 8) + "</NCM>");
                             if (!string.IsNullOrEmpty(detProd[i, 146])) writer.WriteLine("\t\t\t\t<CEST>" + detProd[i, 146] + "</CEST>");
                             if (!string.IsNullOrEmpty(detProd[i, 109])) writer.WriteLine("\t\t\t\t<NVE>" + util.LimpaTexto(detProd[i, 109]) + "</NVE>");
@@ -836,7 +836,7 @@ namespace nfec
                                     writer.WriteLine("     </impostoDevol>");
                                 }
                             }
-                            if (detProd[i, 53] != string.Empty) writer.WriteLine("<infAdProd>" + detProd[i, 53] + "</infAdProd>");
+                            if (detProd[i, 53] != string.Empty) writer.WriteLine("<infAdProd>" + System.Security.SecurityElement.Escape(detProd[i, 53]) + "</infAdProd>");
                             writer.WriteLine("\t\t</det>");
                         }
                         writer.WriteLine("\t\t<total>");
@@ -905,7 +905,7 @@ namespace nfec
                             }
                             if (transp[2] != string.Empty) writer.WriteLine("\t\t\t\t<xNome>" + util.CortaTexto(util.LimpaTexto(transp[2]), 60) + "</xNome>");
                             if (transp[3] != string.Empty && transp[3] != "") writer.WriteLine("\t\t\t\t<IE>" + util.LimpaTexto(transp[3]) + "</IE>");
-                            if (transp[4] != string.Empty && transp[6] != "") writer.WriteLine("\t\t\t\t<xEnder>" + util.LimpaTexto(transp[4]) + "</xEnder>");
+                            if (transp[4] != string.Empty && transp[4] != "") writer.WriteLine("\t\t\t\t<xEnder>" + util.LimpaTexto(transp[4]) + "</xEnder>");
                             if (transp[5] != string.Empty) writer.WriteLine("\t\t\t\t<xMun>" + util.LimpaTexto(transp[5]) + "</xMun>");
                             if (transp[6] != string.Empty && transp[6] != "") writer.WriteLine("\t\t\t\t<UF>" + transp[6] + "</UF>");
                             writer.WriteLine("\t\t\t</transporta>");
@@ -935,21 +935,24 @@ namespace nfec
                         }
                         if ((transp[9] + transp[10] + transp[11] + transp[12] + transp[13] + transp[14] + transp[27]) != string.Empty)
                         {
-                            string[] strqVol = transp[9].Split(Convert.ToChar(";"));
-                            string[] strespVol = transp[10].Split(Convert.ToChar(";"));
-                            string[] strmarca = transp[11].Split(Convert.ToChar(";"));
-                            string[] strnVol = transp[12].Split(Convert.ToChar(";"));
-                            string[] strpesoL = transp[13].Split(Convert.ToChar(";"));
+                            // The other lists are padded to the volumes given by pesoB, so a shorter one
+                            // leaves those fields empty.
+                            string vazios = new string(';', transp[14].Length);
+                            string[] strqVol = (transp[9] + vazios).Split(Convert.ToChar(";"));
+                            string[] strespVol = (transp[10] + vazios).Split(Convert.ToChar(";"));
+                            string[] strmarca = (transp[11] + vazios).Split(Convert.ToChar(";"));
+                            string[] strnVol = (transp[12] + vazios).Split(Convert.ToChar(";"));
+                            string[] strpesoL = (transp[13] + vazios).Split(Convert.ToChar(";"));
                             string[] strpesoB = transp[14].Split(Convert.ToChar(";"));
-                            string[] strLacre = transp[27].Split(Convert.ToChar(";"));
+                            string[] strLacre = (transp[27] + vazios).Split(Convert.ToChar(";"));
                             for (int i = 0; i < strpesoB.Length; i++)
                             {
                                 if ((strqVol[i] + strespVol[i] + strmarca[i] + strnVol[i] + strpesoL[i] + strpesoB[i] + strLacre[i]) != string.Empty)
                                 {
                                     writer.WriteLine("\t\t\t<vol>");
                                     if (strqVol[i] != string.Empty) writer.WriteLine("\t\t\t\t<qVol>" + strqVol[i] + "</qVol>");
-                                    if (strespVol[i] != string.Empty) writer.WriteLine("\t\t\t\t<esp>" + util.CortaTexto(strespVol[i], 60) + "</esp>");
-                                    if (strmarca[i] != string.Empty) writer.WriteLine("\t\t\t\t<marca>" + util.CortaTexto(strmarca[i], 60) + "</marca>");
+                                    if (strespVol[i] != string.Empty) writer.WriteLine("\t\t\t\t<esp>" + System.Security.SecurityElement.Escape(util.CortaTexto(strespVol[i], 60)) + "</esp>");
+                                    if (strmarca[i] != string.Empty) writer.WriteLine("\t\t\t\t<marca>" + System.Security.SecurityElement.Escape(util.CortaTexto(strmarca[i], 60)) + "</marca>");
                                     if (strnVol[i] != string.Empty) writer.WriteLine("\t\t\t\t<nVol>" + strnVol[i] + "</nVol>");
                                     if (strpesoL[i] != string.Empty) writer.WriteLine("\t\t\t\t<pesoL>" + util.FormataValor(strpesoL[i], 3) + "</pesoL>");
                                     if (strpesoB[i] != string.Empty) writer.WriteLine("\t\t\t\t<pesoB>" + util.FormataValor(strpesoB[i], 3) + "</pesoB>");
@@ -991,24 +994,24 @@ namespace nfec
                             writer.WriteLine("\t\t</cobr>");
                         }
                         writer.WriteLine("\t\t<infAdic>");
-                        if (infAdic[0].Trim() != string.Empty) writer.WriteLine("\t\t\t<infAdFisco>" + util.CortaTexto(infAdic[0].Trim(), 250) + "</infAdFisco>");
-                        if (infAdic[1].Trim() != string.Empty) writer.WriteLine("\t\t\t<infCpl>" + util.CortaTexto(infAdic[1].Trim(), 5000) + "</infCpl>");
+                        if (infAdic[0].Trim() != string.Empty) writer.WriteLine("\t\t\t<infAdFisco>" + System.Security.SecurityElement.Escape(util.CortaTexto(infAdic[0].Trim(), 250)) + "</infAdFisco>");
+                        if (infAdic[1].Trim() != string.Empty) writer.WriteLine("\t\t\t<infCpl>" + System.Security.SecurityElement.Escape(util.CortaTexto(infAdic[1].Trim(), 5000)) + "</infCpl>");
                         if (infAdic[2].Trim() != string.Empty)
                         {
                             writer.WriteLine("<obsCont xCampo=\"Vendedor\">");
-                            writer.WriteLine("  <xTexto>" + infAdic[2].Trim() + "</xTexto>");
+                            writer.WriteLine("  <xTexto>" + System.Security.SecurityElement.Escape(infAdic[2].Trim()) + "</xTexto>");
                             writer.WriteLine("</obsCont>");
                         }
                         if (infAdic[3].Trim() != string.Empty)
                         {
                             writer.WriteLine("<obsCont xCampo=\"Pedido\">");
-                            writer.WriteLine("  <xTexto>" + infAdic[3].Trim() + "</xTexto>");
+                            writer.WriteLine("  <xTexto>" + System.Security.SecurityElement.Escape(infAdic[3].Trim()) + "</xTexto>");
                             writer.WriteLine("</obsCont>");
                         }
                         if (infAdic[4].Trim() != string.Empty)
                         {
                             writer.WriteLine("<obsCont xCampo=\"Outros\">");
-                            writer.WriteLine("  <xTexto>" + infAdic[4].Trim() + "</xTexto>");
+                            writer.WriteLine("  <xTexto>" + System.Security.SecurityElement.Escape(infAdic[4].Trim()) + "</xTexto>");
                             writer.WriteLine("</obsCont>");
                         }
                         if (!string.IsNullOrEmpty(infAdic[5]) && !string.IsNullOrEmpty(infAdic[6]))

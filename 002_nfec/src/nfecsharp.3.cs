@@ -60,7 +60,7 @@ namespace nfec
                         else
                             retorno += util.MostrarMensagem("Falha ao identificar xsd de documentação (chave VerProc).", "NFeDLL - ValidarArquivoXML", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 
-                        string fileXsdDoc = HKCU.GetValue("PathPrincipal") + "\\nfe\\schemas\\" + xsdDoc;
+                        string fileXsdDoc = (HKCU.GetValue("PathPrincipal").ToString() == string.Empty ? Application.StartupPath : HKCU.GetValue("PathPrincipal").ToString()) + "\\nfe\\schemas\\" + xsdDoc;
                         if (!File.Exists(fileXsdDoc))
                             retorno += util.MostrarMensagem("Problemas ao localizar path de xsd/documentação.\r\n" + fileXsdDoc, "NFeDLL - ValidarArquivoXML", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 
@@ -216,6 +216,7 @@ namespace nfec
                     retorno = "DPEC gerado com sucesso.";
 
                 } catch (Exception erro) {
+                    arqSw.Close();
                     retorno += util.MostrarMensagem("Erro 96 - GerarDPEC.\r\n" + erro.Message + "\r\n" + pathLoteXML + "#", "NF-e", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     // On failure the message text is replaced, so the caller always gets the same
                     // fixed failure string.
@@ -258,7 +259,8 @@ namespace nfec
                                 pathEnvLote += util.MostrarMensagem("Arquivo NF-e Inexistente \r\n" + arquivosNFe[i], "NF-e", MessageBoxButtons.OK, MessageBoxIcon.Information);
                             else {
                                 StreamReader streamR = new StreamReader(arquivosNFe[i]);
-                                while (!streamR.EndOfStream) textoArquivo.Append(streamR.ReadLine().Remove(0, 38));
+                                string conteudoNFe = streamR.ReadToEnd();
+                                textoArquivo.Append(conteudoNFe.Substring(conteudoNFe.StartsWith("<?xml") ? conteudoNFe.IndexOf("?>") + 2 : 0).Trim());
                                 streamR.Close();
                                 // Any earlier file with the target name is deleted first, because
                                 // File.Move throws when the destination already exists.
@@ -504,7 +506,7 @@ namespace nfec
 
                 //Proxy
                 RegistryKey objProx = Registry.CurrentUser.OpenSubKey("nfe\\proxy");
-                string proxyuri = "http://" + objProx.GetValue("Host").ToString() + ":" + objProx.GetValue("Porta").ToString();
+                string proxyuri = objProx.GetValue("Host").ToString() == string.Empty ? string.Empty : "http://" + objProx.GetValue("Host").ToString() + ":" + objProx.GetValue("Porta").ToString();
                 string proxyu = objProx.GetValue("Usuario").ToString();
                 string proxys = objProx.GetValue("Senha").ToString();
 
@@ -568,7 +570,7 @@ namespace nfec
                 xmlResp = xmlResp.Replace("<xMotivo xmlns=\"http://www.portalfiscal.inf.br/nfe\">", string.Empty);
                 // The result is "cStat-xMotivo#nRegDPEC". When nothing could be extracted, the raw
                 // reply text is returned.
-                return xmlResp == string.Empty ? xnlResult.InnerText : cStat + xmlResp;
+                return xmlResp == "#" ? xnlResult.InnerText : cStat + xmlResp;
             }
             return "Falha no processamento.";
         }

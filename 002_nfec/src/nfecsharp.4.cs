@@ -36,7 +36,7 @@ namespace nfec
                 serv.Url = urlConsulta;
 
                 RegistryKey keyProxySvc = Registry.CurrentUser.OpenSubKey(@"nfe\proxy");
-                string uri = "http://" + keyProxySvc.GetValue("Host").ToString() + ":" + keyProxySvc.GetValue("Porta").ToString();
+                string uri = keyProxySvc.GetValue("Host").ToString() == string.Empty ? string.Empty : "http://" + keyProxySvc.GetValue("Host").ToString() + ":" + keyProxySvc.GetValue("Porta").ToString();
                 string user = keyProxySvc.GetValue("Usuario").ToString();
                 string senha = keyProxySvc.GetValue("Senha").ToString();
                 keyProxySvc.Close();
@@ -214,7 +214,7 @@ namespace nfec
                         {
                             sw.WriteLine("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
                             sw.WriteLine("<envEvento versao=\"1.00\" xmlns=\"http://www.portalfiscal.inf.br/nfe\">");
-                            sw.WriteLine("<idLote>999</idLote>");
+                            sw.WriteLine("<idLote>" + idLote + "</idLote>");
                             while (!sreader.EndOfStream)
                             {
                                 sr.AppendLine(sreader.ReadLine());
@@ -388,8 +388,8 @@ namespace nfec
                                 protTxt.Append("<nfeProc xmlns=\"http://www.portalfiscal.inf.br/nfe\" versao=\"" + atkey.GetValue("verProc") + "\">");
 
                                 StreamReader sr = new StreamReader(arqPathProtNFe);
-                                while (!sr.EndOfStream)
-                                    protTxt.Append(sr.ReadLine().Remove(0, 38));
+                                string conteudoNFe = sr.ReadToEnd();
+                                protTxt.Append(conteudoNFe.Substring(conteudoNFe.StartsWith("<?xml") ? conteudoNFe.IndexOf("?>") + 2 : 0).Trim());
                                 sr.Close();
 
                                 protTxt.Append("<protNFe versao=\"" + atkey.GetValue("verProc") + "\" xmlns=\"http://www.portalfiscal.inf.br/nfe\">");
@@ -458,7 +458,7 @@ namespace nfec
                     objMail.IsBodyHtml = true;
                     objMail.Priority = MailPriority.Normal; // desnecessario, já é o padrão
 
-                    string[] iPath = pathFile.Split(Convert.ToChar(";"));
+                    string[] iPath = (pathFile ?? string.Empty).Split(Convert.ToChar(";"));
                     for (int i = 0; i < iPath.Length; i++)
                         if (pathFile != "" && pathFile != null)
                             if (iPath[i] != string.Empty)
@@ -476,7 +476,7 @@ namespace nfec
 
                     objSmtp.Send(objMail);
 
-                    retorno = "OK";
+                    retorno += "OK";
                 }
                 catch (Exception er)
                 {
@@ -484,7 +484,7 @@ namespace nfec
                 }
                 finally
                 {
-                    keySmtp.Close();
+                    if (keySmtp != null) keySmtp.Close();
                     objMail.Attachments.Dispose();
                 }
             }

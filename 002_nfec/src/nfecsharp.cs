@@ -259,6 +259,7 @@ namespace nfec
                         {
                             intQtdErros++;
                             strRetornoXML.Append("##" + intQtdErros.ToString() + ". CNPJ (" + CNPJ + ") informado na chave de parametros é inválido." + "\r\n" + "\r\n");
+                            blnOk = false;
                         }
                     }
                 }
@@ -827,6 +828,7 @@ namespace nfec
                     string Porta = rkEmail.GetValue("Porta").ToString().Trim();
                     string ServidorSMTP = rkEmail.GetValue("ServidorSMTP").ToString().Trim();
                     string SSl = rkEmail.GetValue("SSL").ToString().Trim();
+                    rkEmail.Close();
 
                     // An empty SMTP server turns off the port, SSL and connection checks, so mail
                     // settings are optional.
@@ -900,7 +902,7 @@ namespace nfec
                         {
                             // A real TCP connection to the SMTP host is attempted, so this check
                             // needs network access and blocks until the connect succeeds or fails.
-                            TcpClient cliente = new TcpClient();
+                            using (TcpClient cliente = new TcpClient())
                             // An empty or non-numeric port makes Convert.ToInt32 throw here too. A
                             // bad port is therefore reported twice: once as a bad port and once as
                             // a failed connection.

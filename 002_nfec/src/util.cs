@@ -348,7 +348,7 @@ namespace nfec
             ws.Url = url;
             string usuario = RegistroWindows.LerValorDaChave("nfe\\proxy", "Usuario");
             string senha = RegistroWindows.LerValorDaChave("nfe\\proxy", "Senha");
-            if (usuario != string.Empty && senha != string.Empty)
+            if (RegistroWindows.LerValorDaChave("nfe\\proxy", "Host") != string.Empty && usuario != string.Empty && senha != string.Empty)
             {
                 string uri = "http://" + RegistroWindows.LerValorDaChave("nfe\\proxy", "Host") + ":" + RegistroWindows.LerValorDaChave("nfe\\proxy", "Porta");
                 if (trace)

@@ -380,9 +380,16 @@ namespace sefaz
             Novo(ret, "tpAmb", tpAmbLote);
             Novo(ret, "verAplic", VERAPLIC);
             Novo(ret, "cOrgao", primeiro == null ? "91" : Valor(primeiro, "cOrgao") ?? "91");
-            Novo(ret, "cStat", "128");
-            Novo(ret, "xMotivo", "Lote de Evento Processado");
-            foreach (XmlElement evento in eventos)
+            // The schema takes a correction text of 15 characters at least; a lot that breaks it is
+            // refused whole, with no retEvento.
+            bool schemaOk = eventos.TrueForAll(e =>
+            {
+                string correcao = Valor(Filho(Filho(e, "infEvento"), "detEvento"), "xCorrecao");
+                return correcao == null || correcao.Length >= 15;
+            });
+            Novo(ret, "cStat", schemaOk ? "128" : "215");
+            Novo(ret, "xMotivo", schemaOk ? "Lote de Evento Processado" : "Rejeicao: Falha no Schema XML");
+            foreach (XmlElement evento in schemaOk ? eventos : new List<XmlElement>())
             {
                 XmlElement infPed = Filho(evento, "infEvento");
                 string chave = Valor(infPed, "chNFe") ?? "";
