@@ -348,9 +348,10 @@ namespace nfec
             ws.Url = url;
             string usuario = RegistroWindows.LerValorDaChave("nfe\\proxy", "Usuario");
             string senha = RegistroWindows.LerValorDaChave("nfe\\proxy", "Senha");
-            if (RegistroWindows.LerValorDaChave("nfe\\proxy", "Host") != string.Empty && usuario != string.Empty && senha != string.Empty)
+            string host = RegistroWindows.LerValorDaChave("nfe\\proxy", "Host");
+            if (host != string.Empty && usuario != string.Empty && senha != string.Empty)
             {
-                string uri = "http://" + RegistroWindows.LerValorDaChave("nfe\\proxy", "Host") + ":" + RegistroWindows.LerValorDaChave("nfe\\proxy", "Porta");
+                string uri = "http://" + host + ":" + RegistroWindows.LerValorDaChave("nfe\\proxy", "Porta");
                 if (trace)
                     MessageBox.Show("uri: " + uri + "\r\nUsuario: " + usuario + "\r\nSenha: ********", "Proxy", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 WebProxy proxy = new WebProxy(new Uri(uri));
