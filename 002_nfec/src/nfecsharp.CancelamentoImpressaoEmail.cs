@@ -27,7 +27,7 @@ namespace nfec
                 bool trace = false;
                 if (mostraTrace == "1") trace = true;
 
-                RegistryKey atkey = Registry.CurrentUser.OpenSubKey("nfe", true);
+                RegistryKey rkApp = Registry.CurrentUser.OpenSubKey("nfe", true);
                 Certificado cert = new Certificado();
                 SCEConsultaRFB serv = new SCEConsultaRFB();
                 sceCabecMsg cabecMsg = new sceCabecMsg();
@@ -70,10 +70,10 @@ namespace nfec
                 serv.Dispose();
                 
                 //Grava dados dos serviços em arquivo XML
-                StreamWriter sw = new StreamWriter((atkey.GetValue("PathPrincipal").ToString() == string.Empty ? Application.StartupPath : atkey.GetValue("PathPrincipal").ToString()) + "\\nfe\\retornos\\" + chaveRegDPEC + "-sit.xml");
+                StreamWriter sw = new StreamWriter((rkApp.GetValue("PathPrincipal").ToString() == string.Empty ? Application.StartupPath : rkApp.GetValue("PathPrincipal").ToString()) + "\\nfe\\retornos\\" + chaveRegDPEC + "-sit.xml");
                 sw.WriteLine("<?xml version=\"1.0\" encoding=\"UTF-8\"?><retConSitDPEC>" + xmlnodeRetorno.InnerXml + "</retConSitDPEC>");
                 sw.Close();
-                atkey.Close();
+                rkApp.Close();
 
                 string retorno = xmlnodeRetorno.InnerXml == string.Empty ? xmlnodeRetorno.InnerText : xmlnodeRetorno.InnerXml;
                 retorno = retorno.Replace("ns4:", string.Empty).Replace(":ns4", string.Empty);
@@ -106,8 +106,8 @@ namespace nfec
 
         public string NfeCancelamento(string chNFe, string nProt, string xJust)
         {
-            RegistryKey atkey = Registry.CurrentUser.OpenSubKey("nfe", true);
-            string file = (atkey.GetValue("PathPrincipal").ToString() == string.Empty ? Application.StartupPath : atkey.GetValue("PathPrincipal").ToString()) + "\\nfe\\arquivos\\" + chNFe + "-ped-can.xml";
+            RegistryKey rkApp = Registry.CurrentUser.OpenSubKey("nfe", true);
+            string file = (rkApp.GetValue("PathPrincipal").ToString() == string.Empty ? Application.StartupPath : rkApp.GetValue("PathPrincipal").ToString()) + "\\nfe\\arquivos\\" + chNFe + "-ped-can.xml";
             string retorno = string.Empty;
 
             try
@@ -115,9 +115,9 @@ namespace nfec
                 using (StreamWriter sw = new StreamWriter(file, false))
                 {
                     sw.WriteLine("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
-                    sw.WriteLine("<cancNFe xmlns=\"http://www.portalfiscal.inf.br/nfe\" versao=\"" + (atkey.GetValue("verProc").ToString() == "1.10" ? "1.07" : atkey.GetValue("verProc").ToString()) + "\">");
+                    sw.WriteLine("<cancNFe xmlns=\"http://www.portalfiscal.inf.br/nfe\" versao=\"" + (rkApp.GetValue("verProc").ToString() == "1.10" ? "1.07" : rkApp.GetValue("verProc").ToString()) + "\">");
                     sw.WriteLine("<infCanc Id=\"ID" + chNFe + "\">");
-                    sw.WriteLine("<tpAmb>" + atkey.GetValue("Ambiente").ToString() + "</tpAmb>");
+                    sw.WriteLine("<tpAmb>" + rkApp.GetValue("Ambiente").ToString() + "</tpAmb>");
                     sw.WriteLine("<xServ>CANCELAR</xServ>");
                     sw.WriteLine("<chNFe>" + chNFe + "</chNFe>");
                     sw.WriteLine("<nProt>" + nProt + "</nProt>");
@@ -145,7 +145,7 @@ namespace nfec
             }
             finally
             {
-                atkey.Close();
+                rkApp.Close();
             }
         }
 
@@ -347,8 +347,8 @@ namespace nfec
         {
             if (ValidaLicenca())
             {
-                RegistryKey atkey = Registry.CurrentUser.OpenSubKey("nfe", true);
-                string p = (atkey.GetValue("PathPrincipal").ToString() == string.Empty ? Application.StartupPath : atkey.GetValue("PathPrincipal").ToString()) + @"\nfe";
+                RegistryKey rkApp = Registry.CurrentUser.OpenSubKey("nfe", true);
+                string p = (rkApp.GetValue("PathPrincipal").ToString() == string.Empty ? Application.StartupPath : rkApp.GetValue("PathPrincipal").ToString()) + @"\nfe";
                 string pathProtNFeNew = p + @"\arquivos\procNFe\20" + chNFe.Substring(2, 4) + "\\";
                 string retorno = string.Empty;
 
@@ -385,14 +385,14 @@ namespace nfec
 
                                 StringBuilder protTxt = new StringBuilder();
                                 protTxt.Append("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
-                                protTxt.Append("<nfeProc xmlns=\"http://www.portalfiscal.inf.br/nfe\" versao=\"" + atkey.GetValue("verProc") + "\">");
+                                protTxt.Append("<nfeProc xmlns=\"http://www.portalfiscal.inf.br/nfe\" versao=\"" + rkApp.GetValue("verProc") + "\">");
 
                                 StreamReader sr = new StreamReader(arqPathProtNFe);
                                 string conteudoNFe = sr.ReadToEnd();
                                 protTxt.Append(conteudoNFe.Substring(conteudoNFe.StartsWith("<?xml") ? conteudoNFe.IndexOf("?>") + 2 : 0).Trim());
                                 sr.Close();
 
-                                protTxt.Append("<protNFe versao=\"" + atkey.GetValue("verProc") + "\" xmlns=\"http://www.portalfiscal.inf.br/nfe\">");
+                                protTxt.Append("<protNFe versao=\"" + rkApp.GetValue("verProc") + "\" xmlns=\"http://www.portalfiscal.inf.br/nfe\">");
                                 protTxt.Append(protNFe.InnerXml);
                                 protTxt.Append("</protNFe>");
 
@@ -412,7 +412,7 @@ namespace nfec
                         }
                     }
                 }
-                atkey.Close();
+                rkApp.Close();
                 return retorno;
             }          
             return "Falha no processamento.";

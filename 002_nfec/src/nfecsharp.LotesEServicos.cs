@@ -31,23 +31,23 @@ namespace nfec
             #region validar licensa
             if (ValidaLicenca()) {
                 util objNFe = new util();
-                RegistryKey HKCU = Registry.CurrentUser.OpenSubKey("nfe", true);
+                RegistryKey rkApp = Registry.CurrentUser.OpenSubKey("nfe", true);
                 try {
                     #region
                     // The base folder is PathPrincipal, or the application folder when that value
                     // is empty. The old result file is deleted first so a leftover from an earlier
                     // run is never read as this run's errors.
-                    string retFile = (HKCU.GetValue("PathPrincipal").ToString() == string.Empty ? Application.StartupPath : HKCU.GetValue("PathPrincipal").ToString()) + "\\nfe\\retornos\\retValidacao.txt";
+                    string retFile = (rkApp.GetValue("PathPrincipal").ToString() == string.Empty ? Application.StartupPath : rkApp.GetValue("PathPrincipal").ToString()) + "\\nfe\\retornos\\retValidacao.txt";
                     if (File.Exists(retFile))
                         File.Delete(retFile);
 
                     // A true result means the file passed the schema, and "OK" is returned. On
                     // false, the error text is read from retFile.
-                    codError = objNFe.ValidarXML(pathArquivo, (HKCU.GetValue("PathPrincipal").ToString() == string.Empty ? Application.StartupPath : HKCU.GetValue("PathPrincipal").ToString()) + "\\nfe\\schemas\\" + schema);
+                    codError = objNFe.ValidarXML(pathArquivo, (rkApp.GetValue("PathPrincipal").ToString() == string.Empty ? Application.StartupPath : rkApp.GetValue("PathPrincipal").ToString()) + "\\nfe\\schemas\\" + schema);
                     if (codError)
                         retorno = "OK";
                     else if (File.Exists(retFile)) {
-                        string verProc = HKCU.GetValue("VerProc").ToString();
+                        string verProc = rkApp.GetValue("VerProc").ToString();
                         string xsdDoc = string.Empty;
 
                         // The first character of VerProc picks the documentation schema whose
@@ -60,7 +60,7 @@ namespace nfec
                         else
                             retorno += util.MostrarMensagem("Falha ao identificar xsd de documentação (chave VerProc).", "NFeDLL - ValidarArquivoXML", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 
-                        string fileXsdDoc = (HKCU.GetValue("PathPrincipal").ToString() == string.Empty ? Application.StartupPath : HKCU.GetValue("PathPrincipal").ToString()) + "\\nfe\\schemas\\" + xsdDoc;
+                        string fileXsdDoc = (rkApp.GetValue("PathPrincipal").ToString() == string.Empty ? Application.StartupPath : rkApp.GetValue("PathPrincipal").ToString()) + "\\nfe\\schemas\\" + xsdDoc;
                         if (!File.Exists(fileXsdDoc))
                             retorno += util.MostrarMensagem("Problemas ao localizar path de xsd/documentação.\r\n" + fileXsdDoc, "NFeDLL - ValidarArquivoXML", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 
@@ -144,7 +144,7 @@ namespace nfec
                     // Errors are reported with the file path and schema joined by '#'.
                     retorno += util.MostrarMensagem("Erro 96 - ValidarArquivoXML.\r\n" + eR.Message + "\r\n" + pathArquivo + "#" + schema, "NF-e", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 } finally {
-                    HKCU.Close();
+                    rkApp.Close();
                 }
             }
             #endregion
@@ -231,10 +231,10 @@ namespace nfec
         /// <param name="idLote">Codigo identificador do lote. Exemplo: 5</param>
         public string GerarLote(string pathNFe, int idLote) {
             if (ValidaLicenca()) {
-                RegistryKey HKCU = Registry.CurrentUser.OpenSubKey("nfe", true);
+                RegistryKey rkApp = Registry.CurrentUser.OpenSubKey("nfe", true);
                 // The lot number is padded to 12 digits. For example, idLote 5 gives
                 // "000000000005-env-lot.xml" in the lotes folder.
-                string pathEnvLote = (HKCU.GetValue("PathPrincipal").ToString() == string.Empty ? Application.StartupPath : HKCU.GetValue("PathPrincipal").ToString()) + "\\nfe\\lotes\\" + string.Format("{0:D12}", idLote) + "-env-lot.xml";
+                string pathEnvLote = (rkApp.GetValue("PathPrincipal").ToString() == string.Empty ? Application.StartupPath : rkApp.GetValue("PathPrincipal").ToString()) + "\\nfe\\lotes\\" + string.Format("{0:D12}", idLote) + "-env-lot.xml";
                 if (File.Exists(pathEnvLote))
                     File.Delete(pathEnvLote);
 
@@ -244,10 +244,10 @@ namespace nfec
                     textoArquivo.Append("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
                     // The enviNFe versao attribute and indSinc come straight from the registry
                     // values verProc and indSinc.
-                    textoArquivo.Append("<enviNFe xmlns=\"http://www.portalfiscal.inf.br/nfe\" versao=\"" + HKCU.GetValue("verProc") + "\">");
+                    textoArquivo.Append("<enviNFe xmlns=\"http://www.portalfiscal.inf.br/nfe\" versao=\"" + rkApp.GetValue("verProc") + "\">");
 
                     textoArquivo.Append("<idLote>" + string.Format("{0:D12}", idLote) + "</idLote>");
-                    textoArquivo.Append("<indSinc>" + HKCU.GetValue("indSinc") + "</indSinc>");
+                    textoArquivo.Append("<indSinc>" + rkApp.GetValue("indSinc") + "</indSinc>");
 
                     // Empty entries are skipped, so a trailing ';' in pathNFe is harmless.
                     string[] arquivosNFe = pathNFe.Split(Convert.ToChar(";"));
@@ -283,7 +283,7 @@ namespace nfec
                     pathEnvLote += util.MostrarMensagem("Erro inesperado ao tentar gerar arquivo de Lote. \r\n" + erro.Message, "NF-e", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 } finally {
                     streamW.Close();
-                    HKCU.Close();
+                    rkApp.Close();
                 }
                 // The lot file path is returned, with any warning text shown along the way
                 // appended to it.
@@ -302,15 +302,15 @@ namespace nfec
                     retorno = "<falha-parametros>";
                 } else {
                     util objNFe = new util();
-                    RegistryKey HKCU = Registry.CurrentUser.OpenSubKey("nfe", true);
+                    RegistryKey rkApp = Registry.CurrentUser.OpenSubKey("nfe", true);
                     try {
                         // The UF abbreviation is turned into its IBGE numeric code before the
                         // call. "AtivaTrace" equal to "1" turns tracing on.
-                        retorno = objNFe.NfeStatusServico(util.CodUFIBGE(HKCU.GetValue("UnidadeFederada").ToString()).ToString(), HKCU.GetValue("Ambiente").ToString(), HKCU.GetValue("NoSerieCertificado").ToString(), HKCU.GetValue("NfeStatusServico").ToString().Trim(), HKCU.GetValue("AtivaTrace").ToString() == "1");
+                        retorno = objNFe.NfeStatusServico(util.CodUFIBGE(rkApp.GetValue("UnidadeFederada").ToString()).ToString(), rkApp.GetValue("Ambiente").ToString(), rkApp.GetValue("NoSerieCertificado").ToString(), rkApp.GetValue("NfeStatusServico").ToString().Trim(), rkApp.GetValue("AtivaTrace").ToString() == "1");
                     } catch (Exception eR) {
                         retorno += util.MostrarMensagem("Erro 90 - NfeStatusServico.\r\n" + eR.Message, "NF-e", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     } finally {
-                        HKCU.Close();
+                        rkApp.Close();
                     }
                 }
                 return retorno;
@@ -321,15 +321,15 @@ namespace nfec
         public string NfeConsultaCadastro(string UF, string CNPJ) {
             if (ValidaLicenca()) {
                 util objNFe = new util();
-                RegistryKey HKCU = Registry.CurrentUser.OpenSubKey("nfe", true);
+                RegistryKey rkApp = Registry.CurrentUser.OpenSubKey("nfe", true);
                 string retorno = string.Empty;
                 try {
                     // The UF is sent in upper case, so the caller may pass "sp" or "SP".
-                    retorno = objNFe.NfeCadastro(UF.ToUpper(), CNPJ, HKCU.GetValue("NoSerieCertificado").ToString(), HKCU.GetValue("AtivaTrace").ToString() == "1");
+                    retorno = objNFe.NfeCadastro(UF.ToUpper(), CNPJ, rkApp.GetValue("NoSerieCertificado").ToString(), rkApp.GetValue("AtivaTrace").ToString() == "1");
                 } catch (Exception eR) {
                     retorno += util.MostrarMensagem("Erro 90 - NFeCadastro.\r\n" + eR.Message, "NF-e", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 } finally {
-                    HKCU.Close();
+                    rkApp.Close();
                 }
                 return retorno;
             }
@@ -344,15 +344,15 @@ namespace nfec
                 if (xJust.Length < 15)
                     retorno = "A justificativa deve ter no mínimo 15 caracteres.";
                 else {
-                    RegistryKey HKCU = Registry.CurrentUser.OpenSubKey("nfe", true);
+                    RegistryKey rkApp = Registry.CurrentUser.OpenSubKey("nfe", true);
                     // The ID is "ID" + UF code + the last 2 digits of the year + CNPJ with
                     // formatting removed + model (2 digits) + series (3 digits) + first and last
                     // number (9 digits each). For example, model 55, series 1 and numbers 10 to 20
                     // end in "55001000000010000000020". Non-numeric model, series or numbers throw
                     // here, before the try.
-                    string ID = "ID" + util.CodUFIBGE(HKCU.GetValue("UnidadeFederada").ToString()) + util.CortaTextoEsquerda(ano, 2) + util.LimpaTexto(HKCU.GetValue("CNPJ").ToString()) + string.Format("{0:D2}", Convert.ToInt32(HKCU.GetValue("modelo").ToString())) + string.Format("{0:D3}", Convert.ToInt32(HKCU.GetValue("serie").ToString())) + string.Format("{0:D9}", Convert.ToInt32(nNFIni)) + string.Format("{0:D9}", Convert.ToInt32(nNFFin));
+                    string ID = "ID" + util.CodUFIBGE(rkApp.GetValue("UnidadeFederada").ToString()) + util.CortaTextoEsquerda(ano, 2) + util.LimpaTexto(rkApp.GetValue("CNPJ").ToString()) + string.Format("{0:D2}", Convert.ToInt32(rkApp.GetValue("modelo").ToString())) + string.Format("{0:D3}", Convert.ToInt32(rkApp.GetValue("serie").ToString())) + string.Format("{0:D9}", Convert.ToInt32(nNFIni)) + string.Format("{0:D9}", Convert.ToInt32(nNFFin));
 
-                    string pathLoteInu = (HKCU.GetValue("PathPrincipal").ToString() == string.Empty ? Application.StartupPath : HKCU.GetValue("PathPrincipal").ToString()) + "\\nfe\\arquivos\\" + ID + "-ped-inu.xml";
+                    string pathLoteInu = (rkApp.GetValue("PathPrincipal").ToString() == string.Empty ? Application.StartupPath : rkApp.GetValue("PathPrincipal").ToString()) + "\\nfe\\arquivos\\" + ID + "-ped-inu.xml";
                     try {
                         if (File.Exists(pathLoteInu))
                             File.Delete(pathLoteInu);
@@ -362,17 +362,17 @@ namespace nfec
                             swInutiliza.WriteLine("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
                             // A verProc of "1.10" is written as layout "1.07". Any other value is
                             // used as it is.
-                            swInutiliza.WriteLine("<inutNFe xmlns=\"http://www.portalfiscal.inf.br/nfe\" versao=\"" + (HKCU.GetValue("verProc").ToString() == "1.10" ? "1.07" : HKCU.GetValue("verProc").ToString()) + "\">");
+                            swInutiliza.WriteLine("<inutNFe xmlns=\"http://www.portalfiscal.inf.br/nfe\" versao=\"" + (rkApp.GetValue("verProc").ToString() == "1.10" ? "1.07" : rkApp.GetValue("verProc").ToString()) + "\">");
                             swInutiliza.WriteLine("<infInut Id=\"" + ID + "\">");
-                            swInutiliza.WriteLine("<tpAmb>" + HKCU.GetValue("Ambiente").ToString() + "</tpAmb>");
+                            swInutiliza.WriteLine("<tpAmb>" + rkApp.GetValue("Ambiente").ToString() + "</tpAmb>");
                             swInutiliza.WriteLine("<xServ>INUTILIZAR</xServ>");
-                            swInutiliza.WriteLine("<cUF>" + util.CodUFIBGE(HKCU.GetValue("UnidadeFederada").ToString()) + "</cUF>");
+                            swInutiliza.WriteLine("<cUF>" + util.CodUFIBGE(rkApp.GetValue("UnidadeFederada").ToString()) + "</cUF>");
                             swInutiliza.WriteLine("<ano>" + util.CortaTextoEsquerda(ano, 2) + "</ano>");
-                            swInutiliza.WriteLine("<CNPJ>" + util.LimpaTexto(HKCU.GetValue("CNPJ").ToString()) + "</CNPJ>");
-                            swInutiliza.WriteLine("<mod>" + string.Format("{0:D2}", Convert.ToInt32(HKCU.GetValue("modelo").ToString())) + "</mod>");
+                            swInutiliza.WriteLine("<CNPJ>" + util.LimpaTexto(rkApp.GetValue("CNPJ").ToString()) + "</CNPJ>");
+                            swInutiliza.WriteLine("<mod>" + string.Format("{0:D2}", Convert.ToInt32(rkApp.GetValue("modelo").ToString())) + "</mod>");
                             // The series is written unpadded here, even though the ID uses three
                             // digits.
-                            swInutiliza.WriteLine("<serie>" + HKCU.GetValue("serie").ToString() + "</serie>");
+                            swInutiliza.WriteLine("<serie>" + rkApp.GetValue("serie").ToString() + "</serie>");
                             swInutiliza.WriteLine("<nNFIni>" + nNFIni + "</nNFIni>");
                             swInutiliza.WriteLine("<nNFFin>" + nNFFin + "</nNFFin>");
                             swInutiliza.WriteLine("<xJust>" + util.LimpaTexto(xJust) + "</xJust>");
@@ -380,7 +380,7 @@ namespace nfec
                         } finally {
                             swInutiliza.Close();
                         }
-                        string pathLoteInuAssinado = (HKCU.GetValue("PathPrincipal").ToString() == string.Empty ? Application.StartupPath : HKCU.GetValue("PathPrincipal").ToString()) + "\\nfe\\arquivos\\assinado\\" + ID + "-ped-inu-assinado.xml";
+                        string pathLoteInuAssinado = (rkApp.GetValue("PathPrincipal").ToString() == string.Empty ? Application.StartupPath : rkApp.GetValue("PathPrincipal").ToString()) + "\\nfe\\arquivos\\assinado\\" + ID + "-ped-inu-assinado.xml";
                         // The signed file is deleted before signing, so finding it afterwards
                         // shows that this call's signing produced it.
                         if (File.Exists(pathLoteInuAssinado))
@@ -401,7 +401,7 @@ namespace nfec
                         // The error message includes the ID and the justification, joined by '#'.
                         retorno += util.MostrarMensagem("Erro 91 - NFeInutilizacao.\r\n" + eR.Message + "\r\n" + ID + "#" + xJust, "NF-e", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     } finally {
-                        HKCU.Close();
+                        rkApp.Close();
                     }
                 }
                 return retorno;
@@ -415,17 +415,17 @@ namespace nfec
         public string NfeRetAutorizacao(string nRec) {
             if (ValidaLicenca()) {
                 util objNFe = new util();
-                RegistryKey HKCU = Registry.CurrentUser.OpenSubKey("nfe", true);
+                RegistryKey rkApp = Registry.CurrentUser.OpenSubKey("nfe", true);
                 string retorno = string.Empty;
                 try {
-                    retorno = objNFe.NfeRetAutorizacao(HKCU.GetValue("Ambiente").ToString(), HKCU.GetValue("NoSerieCertificado").ToString(), HKCU.GetValue("NFeRetAutorizacao").ToString().Trim(), nRec, HKCU.GetValue("AtivaTrace").ToString() == "1");
+                    retorno = objNFe.NfeRetAutorizacao(rkApp.GetValue("Ambiente").ToString(), rkApp.GetValue("NoSerieCertificado").ToString(), rkApp.GetValue("NFeRetAutorizacao").ToString().Trim(), nRec, rkApp.GetValue("AtivaTrace").ToString() == "1");
                 } catch (Exception eR) {
                     retorno += util.MostrarMensagem("Erro 98 - NfeRetAutorização.\r\n" + eR.Message + "\r\n" + nRec.ToString(), "NF-e", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     // Once the message has been shown, the result is replaced by a fixed code, so
                     // callers can test for "Erro 98".
                     retorno = "Erro 98";
                 } finally {
-                    HKCU.Close();
+                    rkApp.Close();
                 }
                 return retorno;
             }
@@ -434,15 +434,15 @@ namespace nfec
 
         public string NfeRetRecepcao(string nRec) {
             util objNFe = new util();
-            RegistryKey HKCU = Registry.CurrentUser.OpenSubKey("nfe", true);
+            RegistryKey rkApp = Registry.CurrentUser.OpenSubKey("nfe", true);
             string retorno = string.Empty;
             try {
-                retorno = objNFe.NfeRetRecepcao(HKCU.GetValue("Ambiente").ToString(), HKCU.GetValue("NoSerieCertificado").ToString(), HKCU.GetValue("NfeRetRecepcao").ToString().Trim(), nRec, HKCU.GetValue("AtivaTrace").ToString() == "1");
+                retorno = objNFe.NfeRetRecepcao(rkApp.GetValue("Ambiente").ToString(), rkApp.GetValue("NoSerieCertificado").ToString(), rkApp.GetValue("NfeRetRecepcao").ToString().Trim(), nRec, rkApp.GetValue("AtivaTrace").ToString() == "1");
             } catch (Exception eR) {
                 retorno += util.MostrarMensagem("Erro 98 - NfeRetRecepcao.\r\n" + eR.Message + "\r\n" + nRec.ToString(), "NF-e", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 retorno = "Erro 98";
             } finally {
-                HKCU.Close();
+                rkApp.Close();
             }
             return retorno;
         }
@@ -450,18 +450,18 @@ namespace nfec
         public string NfeAutorizacao(string pathLoteXML) {
             if (ValidaLicenca()) {
                 util objNFe = new util();
-                RegistryKey HKCU = Registry.CurrentUser.OpenSubKey("nfe", true);
+                RegistryKey rkApp = Registry.CurrentUser.OpenSubKey("nfe", true);
                 string retorno = string.Empty;
                 try {
                     // The registry value NFeAutorizacao gives the service URL. pathLoteXML is
                     // passed through as given.
-                    retorno = objNFe.NfeAutorizacao(HKCU.GetValue("NoSerieCertificado").ToString(), HKCU.GetValue("NFeAutorizacao").ToString(), pathLoteXML, HKCU.GetValue("AtivaTrace").ToString() == "1");
+                    retorno = objNFe.NfeAutorizacao(rkApp.GetValue("NoSerieCertificado").ToString(), rkApp.GetValue("NFeAutorizacao").ToString(), pathLoteXML, rkApp.GetValue("AtivaTrace").ToString() == "1");
                 } catch (Exception eR) {
                     retorno += util.MostrarMensagem("Erro 94 - NFeAutorização.\r\n" + eR.Message + "\r\n" + pathLoteXML, "NF-e", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     // Callers get the fixed code "Erro 94" instead of the message text.
                     retorno = "Erro 94";
                 } finally {
-                    HKCU.Close();
+                    rkApp.Close();
                 }
                 return retorno;
             }
@@ -470,15 +470,15 @@ namespace nfec
         public string NfeRecepcao(string pathLoteXML) {
             if (ValidaLicenca()) {
                 util objNFe = new util();
-                RegistryKey HKCU = Registry.CurrentUser.OpenSubKey("nfe", true);
+                RegistryKey rkApp = Registry.CurrentUser.OpenSubKey("nfe", true);
                 string retorno = string.Empty;
                 try {
-                    retorno = objNFe.NfeRecepcao(HKCU.GetValue("NoSerieCertificado").ToString(), HKCU.GetValue("NfeRecepcao").ToString(), pathLoteXML, HKCU.GetValue("AtivaTrace").ToString() == "1");
+                    retorno = objNFe.NfeRecepcao(rkApp.GetValue("NoSerieCertificado").ToString(), rkApp.GetValue("NfeRecepcao").ToString(), pathLoteXML, rkApp.GetValue("AtivaTrace").ToString() == "1");
                 } catch (Exception eR) {
                     retorno += util.MostrarMensagem("Erro 94 - NFeRecepcao.\r\n" + eR.Message + "\r\n" + pathLoteXML, "NF-e", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     retorno = "Erro 94";
                 } finally {
-                    HKCU.Close();
+                    rkApp.Close();
                 }
                 return retorno;
             }
@@ -487,7 +487,7 @@ namespace nfec
 
         public string RecepcaoDPEC(string pathDPECXml) {
             if (ValidaLicenca()) {
-                RegistryKey HKCU = Registry.CurrentUser.OpenSubKey("nfe", true);
+                RegistryKey rkApp = Registry.CurrentUser.OpenSubKey("nfe", true);
                 Certificado objCert = new Certificado();
 
                 string nroSerieCertificado = util.ParametroConfig("NoSerieCertificado", "xxx");
@@ -550,16 +550,16 @@ namespace nfec
 
                 // The reply is saved as "<nRegDPEC>-rec.xml" under retornos, wrapped in retDPEC
                 // with the header version.
-                StreamWriter arqSWrite = new StreamWriter((HKCU.GetValue("PathPrincipal").ToString() == string.Empty ? Application.StartupPath : HKCU.GetValue("PathPrincipal").ToString()) + "\\nfe\\retornos\\" + RetornaValorTag(xmlResp, "nRegDPEC") + "-rec.xml");
+                StreamWriter arqSWrite = new StreamWriter((rkApp.GetValue("PathPrincipal").ToString() == string.Empty ? Application.StartupPath : rkApp.GetValue("PathPrincipal").ToString()) + "\\nfe\\retornos\\" + RetornaValorTag(xmlResp, "nRegDPEC") + "-rec.xml");
                 arqSWrite.WriteLine("<retDPEC versao=\"" + cabec.versaoDados + "\">" + xmlResp + "</retDPEC>");
                 arqSWrite.Close();
                 if (xmlResp.IndexOf("nRegDPEC") > 0) {
                     // The first 20 characters of the file name are kept as the lot prefix for the
                     // transmitted file. A shorter name throws.
                     string nLoteArqOld = pathDPECXml.Substring(pathDPECXml.LastIndexOf("\\") + 1, 20);
-                    File.Move(pathDPECXml, (HKCU.GetValue("PathPrincipal").ToString() == string.Empty ? Application.StartupPath : HKCU.GetValue("PathPrincipal").ToString()) + "\\nfe\\lotes\\transmitidos\\" + nLoteArqOld + "-nRec" + RetornaValorTag(xmlResp, "nRec") + ".xml");
+                    File.Move(pathDPECXml, (rkApp.GetValue("PathPrincipal").ToString() == string.Empty ? Application.StartupPath : rkApp.GetValue("PathPrincipal").ToString()) + "\\nfe\\lotes\\transmitidos\\" + nLoteArqOld + "-nRec" + RetornaValorTag(xmlResp, "nRec") + ".xml");
                 }
-                HKCU.Close();
+                rkApp.Close();
 
                 // The namespaced opening tag is stripped so only the status code remains. A
                 // non-empty code gets a '-' separator.
@@ -582,16 +582,16 @@ namespace nfec
         public string NfeConsulta(string chNFe) {
             if (ValidaLicenca()) {
                 util objNFe = new util();
-                RegistryKey HKCU = Registry.CurrentUser.OpenSubKey("nfe", true);
+                RegistryKey rkApp = Registry.CurrentUser.OpenSubKey("nfe", true);
                 string retorno = string.Empty;
                 try {
                     // The key is sent as given. A failure returns the fixed code "Erro 93".
-                    retorno = objNFe.NfeConsulta(HKCU.GetValue("Ambiente").ToString(), HKCU.GetValue("NoSerieCertificado").ToString(), HKCU.GetValue("NfeConsultaProtocolo").ToString(), chNFe, HKCU.GetValue("AtivaTrace").ToString() == "1");
+                    retorno = objNFe.NfeConsulta(rkApp.GetValue("Ambiente").ToString(), rkApp.GetValue("NoSerieCertificado").ToString(), rkApp.GetValue("NfeConsultaProtocolo").ToString(), chNFe, rkApp.GetValue("AtivaTrace").ToString() == "1");
                 } catch (Exception eR) {
                     retorno += util.MostrarMensagem("Erro 93 - NFeConsulta.\r\n" + eR.Message + "\r\n" + chNFe, "NF-e", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     retorno = "Erro 93";
                 } finally {
-                    HKCU.Close();
+                    rkApp.Close();
                 }
                 return retorno;
             }
