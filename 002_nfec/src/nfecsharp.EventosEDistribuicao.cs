@@ -49,8 +49,8 @@ namespace nfec
                 sbCCe.Append("</detEvento>");
                 sbCCe.Append("</infEvento>");
                 sbCCe.Append("</evento>");
-                string vstruc = util.ParametroConfig("PathPrincipal", Application.StartupPath);
-                string arqini = vstruc + @"\nfe\arquivos\CCe" + chnfe + ".xml";
+                string pathPrincipal = util.ParametroConfig("PathPrincipal", Application.StartupPath);
+                string arqini = pathPrincipal + @"\nfe\arquivos\CCe" + chnfe + ".xml";
                 // The unsigned file is named by key alone, so a later event for the same key
                 // overwrites it before signing.
                 System.IO.StreamWriter wfile = new System.IO.StreamWriter(arqini);
@@ -61,11 +61,11 @@ namespace nfec
                 // index 0 counts as failure.
                 if (ret.IndexOf("sucesso") > 0)
                 {
-                    string xmlAssinado = vstruc + @"\nfe\arquivos\assinado\CCe" + chnfe + "-assinado.xml";
+                    string xmlAssinado = pathPrincipal + @"\nfe\arquivos\assinado\CCe" + chnfe + "-assinado.xml";
                     if (System.IO.File.Exists(xmlAssinado))
                     {
                         StringBuilder xmlAssinado_conteudo = new StringBuilder();
-                        string xmlRetorno = vstruc + @"\nfe\arquivos\CCe\" + chnfe + "-CCe.xml";
+                        string xmlRetorno = pathPrincipal + @"\nfe\arquivos\CCe\" + chnfe + "-CCe.xml";
                         wfile = new System.IO.StreamWriter(xmlRetorno);
                         System.IO.StreamReader entrada = new System.IO.StreamReader(xmlAssinado);
                         Boolean gravou = true;
@@ -100,10 +100,10 @@ Contate o administrador de sistemas.
                         // otherwise the message text is returned.
                         if (gravou)
                         {
-                            util par=new util();
-                            ret=par.CCeRecepcao(util.ParametroConfig("NoSerieCertificado", "xxx"), util.ParametroConfig("NFeRecepcaoEvento", ""), xmlRetorno, util.ParametroConfig("AtivaTrace","0")=="1");
+                            util objNFe=new util();
+                            ret=objNFe.CCeRecepcao(util.ParametroConfig("NoSerieCertificado", "xxx"), util.ParametroConfig("NFeRecepcaoEvento", ""), xmlRetorno, util.ParametroConfig("AtivaTrace","0")=="1");
                             //Verifica se possui retorno do arquivo
-                            if (ret.ToString() != string.Empty)
+                            if (ret != string.Empty)
                             {
                                 StringBuilder procCCe = new StringBuilder();
                                 procCCe.AppendLine(@"<?xml version=""1.0"" encoding=""UTF-8""?>");
@@ -113,7 +113,7 @@ Contate o administrador de sistemas.
                                 procCCe.AppendLine(xmlAssinado_conteudo.ToString().Trim());
                                 procCCe.AppendLine(@"<retEvento versao=""1.00"">");
                                 XmlDocument retXML = new XmlDocument();
-                                retXML.Load(vstruc + @"\nfe\retornos\ret-CCe.xml");
+                                retXML.Load(pathPrincipal + @"\nfe\retornos\ret-CCe.xml");
                                 XmlNodeList infCCe = retXML.DocumentElement.ChildNodes;
                                 // The seventh child node of the saved return is taken as the event
                                 // result. A lot refused whole has none, and its own motive is
@@ -129,7 +129,7 @@ Contate o administrador de sistemas.
                                     // The folder name is "20" plus characters 2 to 5 of the key. A
                                     // key starting "352403" goes under "202403", so the key must
                                     // have at least six characters.
-                                    procCCeFilename = vstruc + @"\nfe\arquivos\procNFe\20" + chnfe.Substring(2, 4) + @"\";
+                                    procCCeFilename = pathPrincipal + @"\nfe\arquivos\procNFe\20" + chnfe.Substring(2, 4) + @"\";
                                     if (!System.IO.Directory.Exists(procCCeFilename))
                                         System.IO.Directory.CreateDirectory(procCCeFilename);
                                     procCCeFilename = procCCeFilename + @tpEvento + @"-" + chnfe + "-procEventoNfe" + ".xml";
@@ -167,7 +167,7 @@ Contate o administrador de sistemas.
         {
             if (ValidaLicenca())
             {
-                StringBuilder sbCCe = new StringBuilder();
+                StringBuilder sbEvento = new StringBuilder();
                 chnfe = util.LimpaTexto(chnfe.Trim());
                 string xEvento = string.Empty;
                 // A tpEvento outside these four codes leaves descEvento empty while still sending
@@ -187,42 +187,42 @@ Contate o administrador de sistemas.
                         xEvento = "Operacao nao Realizada";
                         break;
                 }
-                sbCCe.Append("<evento versao=\"1.00\" xmlns=\"http://www.portalfiscal.inf.br/nfe\">");
-                sbCCe.Append(@"<infEvento Id=""ID" + tpEvento + chnfe + string.Format("{0:D2}", Convert.ToInt32(seq)) + @""">");
+                sbEvento.Append("<evento versao=\"1.00\" xmlns=\"http://www.portalfiscal.inf.br/nfe\">");
+                sbEvento.Append(@"<infEvento Id=""ID" + tpEvento + chnfe + string.Format("{0:D2}", Convert.ToInt32(seq)) + @""">");
                 // The organ code comes straight from configuration and falls back to "91" when
                 // unset.
-                sbCCe.Append("<cOrgao>" + util.ParametroConfig("UnidadeFederadaCodigo", "91") + "</cOrgao>");
-                sbCCe.Append("<tpAmb>" + util.ParametroConfig("Ambiente", "2") + "</tpAmb>");
-                sbCCe.Append("<CNPJ>" + util.LimpaTexto(util.ParametroConfig("CNPJ", string.Empty)) + "</CNPJ>");
-                sbCCe.Append("<chNFe>" + chnfe + "</chNFe>");
-                sbCCe.Append("<dhEvento>" + dhEvento + "</dhEvento>");
-                sbCCe.Append("<tpEvento>" + tpEvento + "</tpEvento>");
-                sbCCe.Append("<nSeqEvento>" + seq.Trim() + "</nSeqEvento>");
-                sbCCe.Append("<verEvento>1.00</verEvento>");
-                sbCCe.Append("<detEvento versao=\"1.00\">");
-                sbCCe.Append("  <descEvento>" + xEvento + "</descEvento>");
+                sbEvento.Append("<cOrgao>" + util.ParametroConfig("UnidadeFederadaCodigo", "91") + "</cOrgao>");
+                sbEvento.Append("<tpAmb>" + util.ParametroConfig("Ambiente", "2") + "</tpAmb>");
+                sbEvento.Append("<CNPJ>" + util.LimpaTexto(util.ParametroConfig("CNPJ", string.Empty)) + "</CNPJ>");
+                sbEvento.Append("<chNFe>" + chnfe + "</chNFe>");
+                sbEvento.Append("<dhEvento>" + dhEvento + "</dhEvento>");
+                sbEvento.Append("<tpEvento>" + tpEvento + "</tpEvento>");
+                sbEvento.Append("<nSeqEvento>" + seq.Trim() + "</nSeqEvento>");
+                sbEvento.Append("<verEvento>1.00</verEvento>");
+                sbEvento.Append("<detEvento versao=\"1.00\">");
+                sbEvento.Append("  <descEvento>" + xEvento + "</descEvento>");
                 // xJust is written only when it is non-blank after trimming; otherwise the element
                 // is left out.
                 if (xJust.Trim() != string.Empty)
-                    sbCCe.Append("  <xJust>" + System.Security.SecurityElement.Escape(xJust.Trim()) + "</xJust>");
-                sbCCe.Append("</detEvento>");
-                sbCCe.Append("</infEvento>");
-                sbCCe.Append("</evento>");
-                string vstruc = util.ParametroConfig("PathPrincipal", Application.StartupPath);
-                string arqini = vstruc + @"\nfe\arquivos\ConfRecebto" + chnfe + ".xml";
+                    sbEvento.Append("  <xJust>" + System.Security.SecurityElement.Escape(xJust.Trim()) + "</xJust>");
+                sbEvento.Append("</detEvento>");
+                sbEvento.Append("</infEvento>");
+                sbEvento.Append("</evento>");
+                string pathPrincipal = util.ParametroConfig("PathPrincipal", Application.StartupPath);
+                string arqini = pathPrincipal + @"\nfe\arquivos\ConfRecebto" + chnfe + ".xml";
                 System.IO.StreamWriter wfile = new System.IO.StreamWriter(arqini);
-                try { wfile.Write(sbCCe.ToString()); }
+                try { wfile.Write(sbEvento.ToString()); }
                 finally { wfile.Close(); }
                 string ret = AssinarArquivoXML(arqini, "infEvento");
                 if (ret.IndexOf("sucesso") > 0)
                 {
-                    string xmlAssinado = vstruc + @"\nfe\arquivos\assinado\ConfRecebto" + chnfe + "-assinado.xml";
+                    string xmlAssinado = pathPrincipal + @"\nfe\arquivos\assinado\ConfRecebto" + chnfe + "-assinado.xml";
                     if (System.IO.File.Exists(xmlAssinado))
                     {
                         StringBuilder xmlAssinado_conteudo = new StringBuilder();
                         // The lot file goes under the "assinado" folder, unlike the correction
                         // letter's CCe folder.
-                        string xmlRetorno = vstruc + @"\nfe\arquivos\assinado\ConfRecebto\" + chnfe + "-ConfRecebto.xml";
+                        string xmlRetorno = pathPrincipal + @"\nfe\arquivos\assinado\ConfRecebto\" + chnfe + "-ConfRecebto.xml";
                         wfile = new System.IO.StreamWriter(xmlRetorno);
                         System.IO.StreamReader entrada = new System.IO.StreamReader(xmlAssinado);
                         Boolean gravou = true;
@@ -250,8 +250,8 @@ Contate o administrador de sistemas.
                         }
                         if (gravou)
                         {
-                            util par = new util();
-                            ret = par.ManifestacaoRecepcao(util.ParametroConfig("NoSerieCertificado", "xxx"), util.ParametroConfig("NFeManifestacao", ""), xmlRetorno, util.ParametroConfig("AtivaTrace", "0") == "1");
+                            util objNFe = new util();
+                            ret = objNFe.ManifestacaoRecepcao(util.ParametroConfig("NoSerieCertificado", "xxx"), util.ParametroConfig("NFeManifestacao", ""), xmlRetorno, util.ParametroConfig("AtivaTrace", "0") == "1");
                         }
                     }
                     else
@@ -284,58 +284,51 @@ Contate o administrador de sistemas.
                         NSU = "0" + NSU;
                     }
                 }
-                StringBuilder sbCCe = new StringBuilder();
-                sbCCe.Append("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
-                sbCCe.Append("<distDFeInt xmlns=\"http://www.portalfiscal.inf.br/nfe\" versao=\"1.00\">");
+                StringBuilder sbPedido = new StringBuilder();
+                sbPedido.Append("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
+                sbPedido.Append("<distDFeInt xmlns=\"http://www.portalfiscal.inf.br/nfe\" versao=\"1.00\">");
                 // The environment is read with the key "ambiente" and an empty default, unlike the
                 // events, which default to "2".
-                sbCCe.Append("<tpAmb>" + util.ParametroConfig("ambiente", "") + "</tpAmb>");
-                sbCCe.Append("<cUFAutor>" + cUFAutor + "</cUFAutor>");
+                sbPedido.Append("<tpAmb>" + util.ParametroConfig("ambiente", "") + "</tpAmb>");
+                sbPedido.Append("<cUFAutor>" + cUFAutor + "</cUFAutor>");
                 // Identifiers shorter than 12 characters are sent as CPF (11 digits); all others
                 // are sent as CNPJ.
                 if (CNPJ.Length < 12)
                 {
-                    sbCCe.Append("<CPF>" + CNPJ + "</CPF>");
+                    sbPedido.Append("<CPF>" + CNPJ + "</CPF>");
                 }
                 else
-                    sbCCe.Append("<CNPJ>" + CNPJ + "</CNPJ>");
+                    sbPedido.Append("<CNPJ>" + CNPJ + "</CNPJ>");
                 // When ultNSU is false, the exact NSU is requested. When it is true, the same
                 // value is sent as the last NSU already received, and later documents are
                 // returned.
                 if (!ultNSU)
                 {
-                    sbCCe.Append("<consNSU>");
-                    sbCCe.Append("<NSU>" + NSU + "</NSU>");
-                    sbCCe.Append("</consNSU>");
+                    sbPedido.Append("<consNSU>");
+                    sbPedido.Append("<NSU>" + NSU + "</NSU>");
+                    sbPedido.Append("</consNSU>");
                 }
                 else
                 {
-                    sbCCe.Append("<distNSU>");
-                    sbCCe.Append("<ultNSU>" + NSU + "</ultNSU>");
-                    sbCCe.Append("</distNSU>");
+                    sbPedido.Append("<distNSU>");
+                    sbPedido.Append("<ultNSU>" + NSU + "</ultNSU>");
+                    sbPedido.Append("</distNSU>");
                 }
-                sbCCe.Append("</distDFeInt>");
-                string vstruc = util.ParametroConfig("PathPrincipal", Application.StartupPath);
+                sbPedido.Append("</distDFeInt>");
+                string pathPrincipal = util.ParametroConfig("PathPrincipal", Application.StartupPath);
                 // The request file has a fixed name, so concurrent or successive queries share and
                 // overwrite it.
-                string arqini = vstruc + @"\nfe\arquivos\DistribuicaoDFe.xml";
+                string arqini = pathPrincipal + @"\nfe\arquivos\DistribuicaoDFe.xml";
                 System.IO.StreamWriter wfile = new System.IO.StreamWriter(arqini);
-                try { wfile.Write(sbCCe.ToString()); }
+                try { wfile.Write(sbPedido.ToString()); }
                 finally { wfile.Close(); }
 
                 string ret = string.Empty;
-                Boolean Xok = false;
 
                 if (System.IO.File.Exists(arqini))
                 {
-                    StringBuilder xmlAssinado_conteudo = new StringBuilder();
-                    Xok = true;
-                    if (Xok)
-                    {
-                        util par = new util();
-                        ret = par.NFEDistribuicaoDFe(util.ParametroConfig("NoSerieCertificado", "xxx"), util.ParametroConfig("NFeDistribuicaoDFe", ""), arqini, util.ParametroConfig("AtivaTrace", "0") == "1");
-
-                    }
+                    util objNFe = new util();
+                    ret = objNFe.NFEDistribuicaoDFe(util.ParametroConfig("NoSerieCertificado", "xxx"), util.ParametroConfig("NFeDistribuicaoDFe", ""), arqini, util.ParametroConfig("AtivaTrace", "0") == "1");
                 }
                 return ret;
             }
@@ -351,34 +344,27 @@ Contate o administrador de sistemas.
             if (ValidaLicenca())
             {
 
-                StringBuilder sbCCe = new StringBuilder();
-                sbCCe.Append("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
-                sbCCe.Append("<consNFeDest versao=\"1.01\" xmlns=\"http://www.portalfiscal.inf.br/nfe\">");
-                sbCCe.Append("<tpAmb>" + util.ParametroConfig("ambiente", "") + "</tpAmb>");
-                sbCCe.Append("<xServ>CONSULTAR NFE DEST</xServ>");
-                sbCCe.Append("<CNPJ>" + util.ParametroConfig("CNPJ", "") + "</CNPJ>");
-                sbCCe.Append("<indNFe>" + indNFe + "</indNFe>");
-                sbCCe.Append("<indEmi>" + indEmi + "</indEmi>");
-                sbCCe.Append("<ultNSU>" + ultNSU + "</ultNSU>");
-                sbCCe.Append("</consNFeDest>");
-                string vstruc = util.ParametroConfig("PathPrincipal", Application.StartupPath);
-                string arqini = vstruc + @"\nfe\arquivos\ConsultaDest.xml";
+                StringBuilder sbPedido = new StringBuilder();
+                sbPedido.Append("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
+                sbPedido.Append("<consNFeDest versao=\"1.01\" xmlns=\"http://www.portalfiscal.inf.br/nfe\">");
+                sbPedido.Append("<tpAmb>" + util.ParametroConfig("ambiente", "") + "</tpAmb>");
+                sbPedido.Append("<xServ>CONSULTAR NFE DEST</xServ>");
+                sbPedido.Append("<CNPJ>" + util.ParametroConfig("CNPJ", "") + "</CNPJ>");
+                sbPedido.Append("<indNFe>" + indNFe + "</indNFe>");
+                sbPedido.Append("<indEmi>" + indEmi + "</indEmi>");
+                sbPedido.Append("<ultNSU>" + ultNSU + "</ultNSU>");
+                sbPedido.Append("</consNFeDest>");
+                string pathPrincipal = util.ParametroConfig("PathPrincipal", Application.StartupPath);
+                string arqini = pathPrincipal + @"\nfe\arquivos\ConsultaDest.xml";
                 System.IO.StreamWriter wfile = new System.IO.StreamWriter(arqini);
-                try { wfile.Write(sbCCe.ToString()); }
+                try { wfile.Write(sbPedido.ToString()); }
                 finally { wfile.Close(); }
 
                 string ret = string.Empty;
-                Boolean Xok = false;
                 if (System.IO.File.Exists(arqini))
                 {
-                    StringBuilder xmlAssinado_conteudo = new StringBuilder();
-                    Xok = true;
-                    if (Xok)
-                    {
-                        util par = new util();
-                        ret = par.NFeConsultaDest(util.ParametroConfig("NoSerieCertificado", "xxx"), util.ParametroConfig("NfeConsultaDest", ""), arqini, util.ParametroConfig("AtivaTrace", "0") == "1");
-
-                    }
+                    util objNFe = new util();
+                    ret = objNFe.NFeConsultaDest(util.ParametroConfig("NoSerieCertificado", "xxx"), util.ParametroConfig("NfeConsultaDest", ""), arqini, util.ParametroConfig("AtivaTrace", "0") == "1");
                 }
                 return ret;
             }
@@ -395,68 +381,61 @@ Contate o administrador de sistemas.
         {
             if (ValidaLicenca())
             {
-                StringBuilder sbCCe = new StringBuilder();
+                StringBuilder sbPedido = new StringBuilder();
                 chNFe = util.LimpaTexto(chNFe.Trim());
-                sbCCe.Append(@"<?xml version=""1.0"" encoding=""UTF-8""?>");
-                sbCCe.Append(@"<downloadNFe versao=""1.00"" xmlns=""http://www.portalfiscal.inf.br/nfe"">");
-                sbCCe.Append("<tpAmb>" + util.ParametroConfig("ambiente", "") + "</tpAmb>");
-                sbCCe.Append("<xServ>DOWNLOAD NFE</xServ>");
-                sbCCe.Append("<CNPJ>" + util.ParametroConfig("CNPJ", "") + "</CNPJ>");
-                sbCCe.Append("<chNFe>" + chNFe + "</chNFe>");
-                sbCCe.Append("</downloadNFe>");
-                string vstruc = util.ParametroConfig("PathPrincipal", Application.StartupPath);
-                string arqini = vstruc + @"\nfe\arquivos\DownloadNFe" + chNFe + ".xml";
+                sbPedido.Append(@"<?xml version=""1.0"" encoding=""UTF-8""?>");
+                sbPedido.Append(@"<downloadNFe versao=""1.00"" xmlns=""http://www.portalfiscal.inf.br/nfe"">");
+                sbPedido.Append("<tpAmb>" + util.ParametroConfig("ambiente", "") + "</tpAmb>");
+                sbPedido.Append("<xServ>DOWNLOAD NFE</xServ>");
+                sbPedido.Append("<CNPJ>" + util.ParametroConfig("CNPJ", "") + "</CNPJ>");
+                sbPedido.Append("<chNFe>" + chNFe + "</chNFe>");
+                sbPedido.Append("</downloadNFe>");
+                string pathPrincipal = util.ParametroConfig("PathPrincipal", Application.StartupPath);
+                string arqini = pathPrincipal + @"\nfe\arquivos\DownloadNFe" + chNFe + ".xml";
                 string localNFe = string.Empty;
                 // An empty pathNFe selects the default DownloadNFe folder named by key. Any other
                 // value is used as the full target file path.
                 if (pathNFe == string.Empty)
                 {
-                    localNFe = vstruc + @"\nfe\arquivos\DownloadNFe\" + chNFe + ".xml";
+                    localNFe = pathPrincipal + @"\nfe\arquivos\DownloadNFe\" + chNFe + ".xml";
                 }
                 else
                 {
                     localNFe = pathNFe;
                 }
                 System.IO.StreamWriter wfile = new System.IO.StreamWriter(arqini);
-                try { wfile.Write(sbCCe.ToString()); }
+                try { wfile.Write(sbPedido.ToString()); }
                 finally { wfile.Close(); }
 
                 string ret = string.Empty;
-                Boolean Xok = false;
-                string caminhoXML = string.Empty;
 
                 if (System.IO.File.Exists(arqini))
                 {
-                    StringBuilder xmlAssinado_conteudo = new StringBuilder();
-                    Xok = true;
-                    if (Xok)
+                    util objNFe = new util();
+                    ret = objNFe.NFeDownloadNF(util.ParametroConfig("NoSerieCertificado", "xxx"), util.ParametroConfig("NfeDownloadNF", ""), arqini, util.ParametroConfig("AtivaTrace", "0") == "1");
+                    //Verificando se foi gravado algo no retorno
+                    XmlDocument doc = new XmlDocument();
+                    // Here ret is loaded as a path to the response file, not as message text.
+                    doc.Load(ret);
+                    // The file is kept only when the response contains both "processado" and
+                    // "disponibilizado" past its first character.
+                    if (doc.InnerXml.IndexOf("processado") > 0)
                     {
-                        util par = new util();
-                        ret = par.NFeDownloadNF(util.ParametroConfig("NoSerieCertificado", "xxx"), util.ParametroConfig("NfeDownloadNF", ""), arqini, util.ParametroConfig("AtivaTrace", "0") == "1");
-                        //Verificando se foi gravado algo no retorno
-                        XmlDocument doc = new XmlDocument();
-                        // Here ret is loaded as a path to the response file, not as message text.
-                        doc.Load(ret);
-                        // The file is kept only when the response contains both "processado" and
-                        // "disponibilizado" past its first character.
-                        if (doc.InnerXml.IndexOf("processado") > 0)
+                        if (doc.InnerXml.IndexOf("disponibilizado") > 0)
                         {
-                            if (doc.InnerXml.IndexOf("disponibilizado") > 0)
-                            {
-                                // File.Move throws if the destination exists, so a previous
-                                // download of the same key is deleted first.
-                                if (System.IO.File.Exists(localNFe))
-                                    System.IO.File.Delete(localNFe);
-                                // The response file itself is moved, so it no longer exists at the
-                                // path the service returned.
-                                System.IO.File.Move(ret, localNFe);
-                                return localNFe;
-                            }
+                            // File.Move throws if the destination exists, so a previous
+                            // download of the same key is deleted first.
+                            if (System.IO.File.Exists(localNFe))
+                                System.IO.File.Delete(localNFe);
+                            // The response file itself is moved, so it no longer exists at the
+                            // path the service returned.
+                            System.IO.File.Move(ret, localNFe);
+                            return localNFe;
                         }
-                        //Neste ponto deverá ter erro no processamento
-                        if (doc.GetElementsByTagName("retNFe").Count > 0)
-                            return nfecsharp.RetornaValorTag(doc.GetElementsByTagName("retNFe")[0].InnerXml, "cStat");
                     }
+                    //Neste ponto deverá ter erro no processamento
+                    if (doc.GetElementsByTagName("retNFe").Count > 0)
+                        return nfecsharp.RetornaValorTag(doc.GetElementsByTagName("retNFe")[0].InnerXml, "cStat");
                 }
                 else
                     ret += util.MostrarMensagem("Arquivo XML não localizado.\r\n" + arqini, "Download NF-e", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
