@@ -23,7 +23,7 @@ namespace nfec
                 string urlConsulta = util.ParametroConfig("NfeConsultaDPEC", "");
                 string mostraTrace = util.ParametroConfig("AtivaTrace", "");
                 string ambiente = util.ParametroConfig("ambiente", "2");
-                string certficado = util.ParametroConfig("NoSerieCertificado", "");
+                string nroSerieCertificado = util.ParametroConfig("NoSerieCertificado", "");
                 bool trace = false;
                 if (mostraTrace == "1") trace = true;
 
@@ -46,14 +46,12 @@ namespace nfec
                     if (trace) MessageBox.Show("uri: " + uri + "\r\nUsuario: " + user + "\r\nSenha: ******", "Proxy", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 
                     WebProxy wpro = new WebProxy();
-                    Uri uriPx = new Uri(uri);
-                    System.Net.NetworkCredential nwCred = new System.Net.NetworkCredential(user, senha);
-                    wpro.Address = uriPx;
-                    wpro.Credentials = nwCred;
+                    wpro.Address = new Uri(uri);
+                    wpro.Credentials = new System.Net.NetworkCredential(user, senha);
                     serv.Proxy = wpro;
                 }
                 
-                serv.ClientCertificates.Add(cert.BuscaNroSerie(certficado, false, trace));
+                serv.ClientCertificates.Add(cert.BuscaNroSerie(nroSerieCertificado, false, trace));
 
                 string conteudo = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>";
                 conteudo += "<consDPEC xmlns=\"http://www.portalfiscal.inf.br/nfe\" versao=\"" + cabecMsg.versaoDados + "\">";
@@ -82,7 +80,7 @@ namespace nfec
                 if (inicio > 0) retorno = retorno.Substring(inicio);
 
                 string nProt = RetornaValorTag(retorno, "nProt").Trim();
-                retorno = Convert.ToString(RetornaValorTag(retorno, "xMotivo") + " " + RetornaValorTag(retorno, "dhRecbto")).Replace("<xMotivo xmlns=\"http://www.portalfiscal.inf.br/nfe\">", string.Empty).Trim() + (nProt == string.Empty ? string.Empty : "#" + nProt);
+                retorno = (RetornaValorTag(retorno, "xMotivo") + " " + RetornaValorTag(retorno, "dhRecbto")).Replace("<xMotivo xmlns=\"http://www.portalfiscal.inf.br/nfe\">", string.Empty).Trim() + (nProt == string.Empty ? string.Empty : "#" + nProt);
 
                 string codResultCons = RetornaValorTag(xmlnodeRetorno.InnerXml, "cStat").Replace("<cStat xmlns=\"http://www.portalfiscal.inf.br/nfe\">", string.Empty);
                 if (codResultCons == "126" || codResultCons == "127") //Registro Liberado e Localizado.
@@ -127,9 +125,9 @@ namespace nfec
 
                 AssinarArquivoXML(file, "infCanc");
 
-                util u = new util();
+                util objNFe = new util();
 
-                retorno = u.NfeCancelamento(
+                retorno = objNFe.NfeCancelamento(
                     util.ParametroConfig("Ambiente", ""),
                     util.ParametroConfig("NoSerieCertificado", "xxx"),
                     util.ParametroConfig("NfeCancelamento", ""),
@@ -155,7 +153,7 @@ namespace nfec
             {
                 bool trace = (util.ParametroConfig("AtivaTrace", "0") == "1");
 
-                StringBuilder s = new StringBuilder();
+                StringBuilder sbEvento = new StringBuilder();
                 chnfe = util.LimpaTexto(chnfe.Trim());
 
                 if (trace)
@@ -163,38 +161,38 @@ namespace nfec
                     MessageBox.Show("Trace: NfeCancelamentoEvento\r\nidLote: " + idLote + "\r\nchnfe: " + chnfe + "\r\nseqEvento: " + seqEvento + "\r\nnProt: " + nProt + "\r\nxJust: " + xJust);
                 }                
                     
-                s.Append("<evento xmlns=\"http://www.portalfiscal.inf.br/nfe\" versao=\"1.00\">");
-                s.Append("<infEvento Id=\"ID110111" + chnfe + String.Format("{0:D2}", Convert.ToInt32(seqEvento)) + "\">");
-                s.Append("<cOrgao>" + util.ParametroConfig("UnidadeFederadaCodigo", "") + "</cOrgao>");
-                s.Append("<tpAmb>" + util.ParametroConfig("ambiente", "") + "</tpAmb>");
-                s.Append("<CNPJ>" + util.ParametroConfig("CNPJ", "") + "</CNPJ>");
-                s.Append("<chNFe>" + chnfe + "</chNFe>");
-                s.Append("<dhEvento>" + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz") + "</dhEvento>");
-                s.Append("<tpEvento>110111</tpEvento>");
-                s.Append("<nSeqEvento>" + seqEvento + "</nSeqEvento>");
-                s.Append("<verEvento>1.00</verEvento>");
-                s.Append("<detEvento versao=\"1.00\">");
-                s.Append("<descEvento>Cancelamento</descEvento>");
-                s.Append("<nProt>" + nProt + "</nProt>");
-                s.Append("<xJust>" + util.LimpaTexto(xJust) + "</xJust>");
-                s.Append("</detEvento>");
-                s.Append("</infEvento>");
-                s.Append("</evento>");
+                sbEvento.Append("<evento xmlns=\"http://www.portalfiscal.inf.br/nfe\" versao=\"1.00\">");
+                sbEvento.Append("<infEvento Id=\"ID110111" + chnfe + String.Format("{0:D2}", Convert.ToInt32(seqEvento)) + "\">");
+                sbEvento.Append("<cOrgao>" + util.ParametroConfig("UnidadeFederadaCodigo", "") + "</cOrgao>");
+                sbEvento.Append("<tpAmb>" + util.ParametroConfig("ambiente", "") + "</tpAmb>");
+                sbEvento.Append("<CNPJ>" + util.ParametroConfig("CNPJ", "") + "</CNPJ>");
+                sbEvento.Append("<chNFe>" + chnfe + "</chNFe>");
+                sbEvento.Append("<dhEvento>" + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz") + "</dhEvento>");
+                sbEvento.Append("<tpEvento>110111</tpEvento>");
+                sbEvento.Append("<nSeqEvento>" + seqEvento + "</nSeqEvento>");
+                sbEvento.Append("<verEvento>1.00</verEvento>");
+                sbEvento.Append("<detEvento versao=\"1.00\">");
+                sbEvento.Append("<descEvento>Cancelamento</descEvento>");
+                sbEvento.Append("<nProt>" + nProt + "</nProt>");
+                sbEvento.Append("<xJust>" + util.LimpaTexto(xJust) + "</xJust>");
+                sbEvento.Append("</detEvento>");
+                sbEvento.Append("</infEvento>");
+                sbEvento.Append("</evento>");
 
                 string pathPrincipal = util.ParametroConfig("PathPrincipal", Application.StartupPath);
                 string path = pathPrincipal + "\\nfe\\arquivos\\" + chnfe + "-ped-can.xml";
                 StreamWriter sw = new StreamWriter(path);
                 try
                 {
-                    sw.Write(s.ToString());
+                    sw.Write(sbEvento.ToString());
                 }
                 finally
                 {
                     sw.Close();
                 }
 
-                util u = new util();
-                string retorno = u.AssinarXML(path, util.ParametroConfig("NoSerieCertificado", "xxx"), "infEvento");
+                util objNFe = new util();
+                string retorno = objNFe.AssinarXML(path, util.ParametroConfig("NoSerieCertificado", "xxx"), "infEvento");
 
                 if (retorno.IndexOf("sucesso") > 0)
                 {
@@ -205,7 +203,7 @@ namespace nfec
                     {
                         string pathRetorno = pathPrincipal + @"\nfe\arquivos\assinado\cancelamento\" + chnfe + "-ped-can-assinado.xml";
 
-                        StringBuilder sr = new StringBuilder();
+                        StringBuilder xmlAssinado_conteudo = new StringBuilder();
                         StreamReader sreader = new StreamReader(pathAssinado);
                         sw = new StreamWriter(pathRetorno);
                         bool escreva = true;
@@ -217,9 +215,9 @@ namespace nfec
                             sw.WriteLine("<idLote>" + idLote + "</idLote>");
                             while (!sreader.EndOfStream)
                             {
-                                sr.AppendLine(sreader.ReadLine());
+                                xmlAssinado_conteudo.AppendLine(sreader.ReadLine());
                             }
-                            sw.WriteLine(sr.ToString());
+                            sw.WriteLine(xmlAssinado_conteudo.ToString());
                             sw.WriteLine("</envEvento>");
                         }
                         catch (Exception ex)
@@ -236,13 +234,13 @@ namespace nfec
                         if (escreva)
                         {
 
-                            retorno = u.CCeRecepcao(util.ParametroConfig("NoSerieCertificado", "xxx"), util.ParametroConfig("NFeRecepcaoEvento", ""), pathRetorno, trace);
+                            retorno = objNFe.CCeRecepcao(util.ParametroConfig("NoSerieCertificado", "xxx"), util.ParametroConfig("NFeRecepcaoEvento", ""), pathRetorno, trace);
                             if (retorno.ToLower().IndexOf("registrado") > 0)
                             {
                                 StringBuilder protCanc = new StringBuilder();
                                 protCanc.AppendLine("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
                                 protCanc.AppendLine("<procEventoNFe versao=\"1.00\" xmlns=\"http://www.portalfiscal.inf.br/nfe\">");
-                                protCanc.AppendLine(sr.ToString().Trim());
+                                protCanc.AppendLine(xmlAssinado_conteudo.ToString().Trim());
                                 protCanc.AppendLine("<retEvento versao=\"1.00\">");
 
                                 XmlDocument xretCancelamento = new XmlDocument();
@@ -267,8 +265,7 @@ namespace nfec
                             }
                             else
                             {
-                                string j = retorno.Replace("<xMotivo xmlns=\"http://www.portalfiscal.inf.br/nfe\">", "<Qualquer coisa>");
-                                return "Falha no cancelamento.\r\nMotivo: " + RetornaValorTag(j, "xMotivo");
+                                return "Falha no cancelamento.\r\nMotivo: " + RetornaValorTag(retorno.Replace("<xMotivo xmlns=\"http://www.portalfiscal.inf.br/nfe\">", "<Qualquer coisa>"), "xMotivo");
                             }
                         }
                         else
@@ -289,21 +286,18 @@ namespace nfec
         private int DigitoModulo11(string chave)
         {
             int[] idPeso = new int[] { 2, 3, 4, 5, 6, 7, 8, 9, 2, 3, 4, 5, 6, 7, 8, 9, 2, 3, 4, 5, 6, 7, 8, 9, 2, 3, 4, 5, 6, 7, 8, 9, 2, 3, 4, 5, 6, 7, 8, 9, 2, 3, 4 };
-            string n = chave;
-
-            if (n.Length > 43) throw new Exception("Número não suportado pela função!");
+            if (chave.Length > 43) throw new Exception("Número não suportado pela função!");
 
             int soma = 0;
             int j = 0;
 
-            for (int i = n.Length - 1; i >= 0; i--)
+            for (int i = chave.Length - 1; i >= 0; i--)
             {
-                soma += Convert.ToInt32(n[i].ToString()) * idPeso[j];
+                soma += Convert.ToInt32(chave[i].ToString()) * idPeso[j];
                 j++;
             }
 
-            int rm11 = (soma * 10) % 11;
-            int dm11 = rm11;
+            int dm11 = (soma * 10) % 11;
             if (dm11 >= 10) dm11 = 0;
 
             return dm11;
@@ -312,7 +306,7 @@ namespace nfec
 
         public string ChaveAcessoNFe(string cUF, string dtEmissao, string cnpjEmissor, int modelo, int serie, int noNFe, int tpEmis, int codNum)
         {
-            string c = cUF +
+            string chave = cUF +
                         util.LimpaTexto(dtEmissao).Substring(2,4) +
                         util.LimpaTexto(cnpjEmissor) +
                         String.Format("{0:D2}", modelo) +
@@ -321,16 +315,12 @@ namespace nfec
                         String.Format("{0:D1}", tpEmis) +
                         String.Format("{0:D8}", codNum);
 
-            return c + DigitoModulo11(c).ToString();
+            return chave + DigitoModulo11(chave).ToString();
         }
 
         public bool ImpCCe(string pathCCe, string pathPDF, int imp)
         {
-            bool retorno = true;
-
-            retorno = ImprimeCCe(pathCCe ?? "", pathPDF ?? "", imp);
-
-            return retorno;
+            return ImprimeCCe(pathCCe ?? "", pathPDF ?? "", imp);
         }
 
         public bool NFeDPEC(string pathXML, string pathPDF, int tipoImp, bool formSeguranca, string nProtDpec)
@@ -348,15 +338,15 @@ namespace nfec
             if (ValidaLicenca())
             {
                 RegistryKey rkApp = Registry.CurrentUser.OpenSubKey("nfe", true);
-                string p = (rkApp.GetValue("PathPrincipal").ToString() == string.Empty ? Application.StartupPath : rkApp.GetValue("PathPrincipal").ToString()) + @"\nfe";
-                string pathProtNFeNew = p + @"\arquivos\procNFe\20" + chNFe.Substring(2, 4) + "\\";
+                string pasta = (rkApp.GetValue("PathPrincipal").ToString() == string.Empty ? Application.StartupPath : rkApp.GetValue("PathPrincipal").ToString()) + @"\nfe";
+                string pathProtNFeNew = pasta + @"\arquivos\procNFe\20" + chNFe.Substring(2, 4) + "\\";
                 string retorno = string.Empty;
 
                 if (File.Exists(pathProtNFeNew + chNFe + "-procNFe.xml"))
                     retorno = pathProtNFeNew + chNFe + "-procNFe.xml";
                 else
                 {
-                    string[] arquivosProtNFe = Directory.GetFileSystemEntries(p + @"\arquivos\assinado", "NFe" + chNFe + "*.xml");
+                    string[] arquivosProtNFe = Directory.GetFileSystemEntries(pasta + @"\arquivos\assinado", "NFe" + chNFe + "*.xml");
                     if (arquivosProtNFe.Length == 0)
                         retorno = "Arquivo de NF-e não localizado.";
                     else
@@ -365,23 +355,23 @@ namespace nfec
                         foreach (string arq in arquivosProtNFe)
                             arqPathProtNFe = arq;
 
-                        if (File.Exists(p + @"\retornos\" + chNFe + "-sit.xml"))
+                        if (File.Exists(pasta + @"\retornos\" + chNFe + "-sit.xml"))
                         {
                             XmlDocument xmlProt = new XmlDocument();
-                            xmlProt.Load(p + @"\retornos\" + chNFe + "-sit.xml");
+                            xmlProt.Load(pasta + @"\retornos\" + chNFe + "-sit.xml");
 
-                            XmlNodeList xnlmprot = xmlProt.DocumentElement.ChildNodes;
-                            XmlNode protNFe = xnlmprot.Item(6);
-                            for (int r = 6; r < xnlmprot.Count; r++)
-                                if (xnlmprot.Item(r).InnerXml.IndexOf("<chNFe>" + chNFe + "</chNFe>") > 0) protNFe = xnlmprot.Item(r);
+                            XmlNodeList xnlProt = xmlProt.DocumentElement.ChildNodes;
+                            XmlNode protNFe = xnlProt.Item(6);
+                            for (int r = 6; r < xnlProt.Count; r++)
+                                if (xnlProt.Item(r).InnerXml.IndexOf("<chNFe>" + chNFe + "</chNFe>") > 0) protNFe = xnlProt.Item(r);
 
                             string dadosProtocolo = protNFe.InnerXml;
                             if (RetornaValorTag(protNFe.InnerXml, "cStat") != "100")
                                 retorno += util.MostrarMensagem("Arquivo de Distribuição não autorizado.\r\n" + RetornaValorTag(protNFe.InnerXml, "xMotivo"), "Distribuição NF-e", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                             else
                             {
-                                p = p + @"\arquivos\procNFe\20" + chNFe.Substring(2, 4) + "\\";
-                                if (!Directory.Exists(p)) System.IO.Directory.CreateDirectory(p);
+                                pasta = pasta + @"\arquivos\procNFe\20" + chNFe.Substring(2, 4) + "\\";
+                                if (!Directory.Exists(pasta)) System.IO.Directory.CreateDirectory(pasta);
 
                                 StringBuilder protTxt = new StringBuilder();
                                 protTxt.Append("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
@@ -398,16 +388,16 @@ namespace nfec
 
                                 protTxt.Append("</nfeProc>");
 
-                                StreamWriter sw = new StreamWriter(p + chNFe + "-procNFe.xml");
+                                StreamWriter sw = new StreamWriter(pasta + chNFe + "-procNFe.xml");
                                 sw.Write(protTxt.ToString());
                                 sw.Close();
 
-                                retorno = p + chNFe + "-procNFe.xml";
+                                retorno = pasta + chNFe + "-procNFe.xml";
                             }
                         }
                         else
                         {
-                            retorno += util.MostrarMensagem("Arquivo referente a Situação Atual da NF-e não foi localizado.\r\n" + p + @"\retornos\" + chNFe + "-sit.xml", "Distribuição NF-e", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                            retorno += util.MostrarMensagem("Arquivo referente a Situação Atual da NF-e não foi localizado.\r\n" + pasta + @"\retornos\" + chNFe + "-sit.xml", "Distribuição NF-e", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                             retorno = string.Empty;
                         }
                     }
@@ -445,7 +435,7 @@ namespace nfec
                     objMail.Sender = new MailAddress(keySmtp.GetValue("eMail").ToString(), keySmtp.GetValue("NomeExibicao").ToString());
                     objMail.From = new MailAddress(keySmtp.GetValue("eMail").ToString(), keySmtp.GetValue("NomeExibicao").ToString());
                     
-                    string[] iEmails = emailDest.Split(Convert.ToChar(";"));
+                    string[] iEmails = emailDest.Split(';');
                     for (int i = 0; i < iEmails.Length; i++)
                     {
                         if (iEmails[i].Trim() != string.Empty)
@@ -458,7 +448,7 @@ namespace nfec
                     objMail.IsBodyHtml = true;
                     objMail.Priority = MailPriority.Normal; // desnecessario, já é o padrão
 
-                    string[] iPath = (pathFile ?? string.Empty).Split(Convert.ToChar(";"));
+                    string[] iPath = (pathFile ?? string.Empty).Split(';');
                     for (int i = 0; i < iPath.Length; i++)
                         if (pathFile != "" && pathFile != null)
                             if (iPath[i] != string.Empty)
