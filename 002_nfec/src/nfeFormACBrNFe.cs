@@ -80,12 +80,12 @@ namespace nfec
                         {
                             if (!string.IsNullOrEmpty(ide[24]))
                             {
-                                string[] NFemUF = ide[19].Split(Convert.ToChar(";"));
-                                string[] NFemAAMM = ide[20].Split(Convert.ToChar(";"));
-                                string[] NFemCNPJ = ide[21].Split(Convert.ToChar(";"));
-                                string[] NFemMod = ide[22].Split(Convert.ToChar(";"));
-                                string[] NFemSerie = ide[23].Split(Convert.ToChar(";"));
-                                string[] NFemNumero = ide[24].Split(Convert.ToChar(";"));
+                                string[] NFemUF = ide[19].Split(';');
+                                string[] NFemAAMM = ide[20].Split(';');
+                                string[] NFemCNPJ = ide[21].Split(';');
+                                string[] NFemMod = ide[22].Split(';');
+                                string[] NFemSerie = ide[23].Split(';');
+                                string[] NFemNumero = ide[24].Split(';');
                                 for (int i = 0; i < NFemNumero.Length; i++)
                                 {
                                     writer.WriteLine("<NFref>");
@@ -102,15 +102,15 @@ namespace nfec
                             }
                             else if (!string.IsNullOrEmpty(ide[35]))
                             {
-                                string[] rural_cUF = ide[28].Split(Convert.ToChar(";"));
-                                string[] rural_AAMM = ide[29].Split(Convert.ToChar(";"));
-                                string[] rural_CNPJ = ide[30].Split(Convert.ToChar(";"));
-                                string[] rural_CPF = ide[31].Split(Convert.ToChar(";"));
-                                string[] rural_IE = ide[32].Split(Convert.ToChar(";"));
-                                string[] rural_Mod = ide[33].Split(Convert.ToChar(";"));
-                                string[] rural_Serie = ide[34].Split(Convert.ToChar(";"));
-                                string[] rural_Numero = ide[35].Split(Convert.ToChar(";"));
-                                string[] cte_refcte = ide[36].Split(Convert.ToChar(";"));
+                                string[] rural_cUF = ide[28].Split(';');
+                                string[] rural_AAMM = ide[29].Split(';');
+                                string[] rural_CNPJ = ide[30].Split(';');
+                                string[] rural_CPF = ide[31].Split(';');
+                                string[] rural_IE = ide[32].Split(';');
+                                string[] rural_Mod = ide[33].Split(';');
+                                string[] rural_Serie = ide[34].Split(';');
+                                string[] rural_Numero = ide[35].Split(';');
+                                string[] cte_refcte = ide[36].Split(';');
                                 for (int i = 0; i < rural_Numero.Length; i++)
                                 {
                                     writer.WriteLine("<NFref>");
@@ -128,9 +128,9 @@ namespace nfec
                                     writer.WriteLine("</NFref>");
                                 }
                             }
-                            else if (Convert.ToString(ide[13]).Length > 40)
+                            else if (ide[13].Length > 40)
                             {
-                                string[] strrefNFe = ide[13].Split(Convert.ToChar(";"));
+                                string[] strrefNFe = ide[13].Split(';');
                                 for (int i = 0; i < strrefNFe.Length; i++)
                                 {
                                     writer.WriteLine("<NFref>");
@@ -140,9 +140,9 @@ namespace nfec
                             }
                             else
                             {
-                                string[] strrefECFmod = ide[17].Split(Convert.ToChar(";"));
-                                string[] strrefECFnECF = ide[18].Split(Convert.ToChar(";"));
-                                string[] strrefECFnCOO = ide[13].Split(Convert.ToChar(";"));
+                                string[] strrefECFmod = ide[17].Split(';');
+                                string[] strrefECFnECF = ide[18].Split(';');
+                                string[] strrefECFnCOO = ide[13].Split(';');
                                 for (int i = 0; i < strrefECFnCOO.Length; i++)
                                 {
                                     writer.WriteLine("<NFref>");
@@ -308,10 +308,10 @@ namespace nfec
                                     writer.WriteLine("             <UFTerceiro>" + detProd[i, 136] + "</UFTerceiro>");
                                 }
                                 writer.WriteLine("             <cExportador>" + detProd[i, 65] + "</cExportador>");
-                                string[] strAdicao = detProd[i, 66].Split(Convert.ToChar(";"));
-                                string[] strSeqAdic = detProd[i, 67].Split(Convert.ToChar(";"));
-                                string[] strFabricante = detProd[i, 68].Split(Convert.ToChar(";"));
-                                string[] strDescDI = detProd[i, 69].Split(Convert.ToChar(";"));
+                                string[] strAdicao = detProd[i, 66].Split(';');
+                                string[] strSeqAdic = detProd[i, 67].Split(';');
+                                string[] strFabricante = detProd[i, 68].Split(';');
+                                string[] strDescDI = detProd[i, 69].Split(';');
                                 for (int ii = 0; ii < strAdicao.Length; ii++)
                                     if (strAdicao[ii] != string.Empty)
                                     {
@@ -572,7 +572,7 @@ namespace nfec
 
                                     writer.WriteLine("      </ICMSSN101>");
                                 }
-                                else if (detProd[i, 18] == "101" || detProd[i, 18] == "103" || detProd[i, 18] == "300" || detProd[i, 18] == "400")
+                                else if (detProd[i, 18] == "102" || detProd[i, 18] == "103" || detProd[i, 18] == "300" || detProd[i, 18] == "400")
                                 {
                                     writer.WriteLine("      <ICMSSN102>");
 
@@ -862,7 +862,7 @@ namespace nfec
                         writer.WriteLine("\t\t\t\t<vNF>" + util.FormataValor(total[13], 2) + "</vNF>");
                         if (!string.IsNullOrEmpty(total[26])) writer.WriteLine("\t\t\t\t<vTotTrib>" + util.FormataValor(total[26], 2) + "</vTotTrib>");
                         writer.WriteLine("\t\t\t</ICMSTot>");
-                        if (total[14] != string.Empty) if (Convert.ToDouble(total[14].ToString()) > 0)
+                        if (total[14] != string.Empty) if (Convert.ToDouble(total[14]) > 0)
                             {
                                 writer.WriteLine("\t\t\t<ISSQNtot>");
                                 if (total[14] != string.Empty) writer.WriteLine("\t\t\t\t<vServ>" + util.FormataValor(total[14], 2) + "</vServ>");
@@ -904,10 +904,10 @@ namespace nfec
                                 else writer.WriteLine("\t\t\t\t<CPF>" + util.LimpaTexto(transp[1]) + "</CPF>");
                             }
                             if (transp[2] != string.Empty) writer.WriteLine("\t\t\t\t<xNome>" + util.CortaTexto(util.LimpaTexto(transp[2]), 60) + "</xNome>");
-                            if (transp[3] != string.Empty && transp[3] != "") writer.WriteLine("\t\t\t\t<IE>" + util.LimpaTexto(transp[3]) + "</IE>");
-                            if (transp[4] != string.Empty && transp[4] != "") writer.WriteLine("\t\t\t\t<xEnder>" + util.LimpaTexto(transp[4]) + "</xEnder>");
+                            if (transp[3] != string.Empty) writer.WriteLine("\t\t\t\t<IE>" + util.LimpaTexto(transp[3]) + "</IE>");
+                            if (transp[4] != string.Empty) writer.WriteLine("\t\t\t\t<xEnder>" + util.LimpaTexto(transp[4]) + "</xEnder>");
                             if (transp[5] != string.Empty) writer.WriteLine("\t\t\t\t<xMun>" + util.LimpaTexto(transp[5]) + "</xMun>");
-                            if (transp[6] != string.Empty && transp[6] != "") writer.WriteLine("\t\t\t\t<UF>" + transp[6] + "</UF>");
+                            if (transp[6] != string.Empty) writer.WriteLine("\t\t\t\t<UF>" + transp[6] + "</UF>");
                             writer.WriteLine("\t\t\t</transporta>");
                         }
                         if ((transp[16] + transp[17] + transp[18]) != string.Empty)
@@ -938,13 +938,13 @@ namespace nfec
                             // The other lists are padded to the volumes given by pesoB, so a shorter one
                             // leaves those fields empty.
                             string vazios = new string(';', transp[14].Length);
-                            string[] strqVol = (transp[9] + vazios).Split(Convert.ToChar(";"));
-                            string[] strespVol = (transp[10] + vazios).Split(Convert.ToChar(";"));
-                            string[] strmarca = (transp[11] + vazios).Split(Convert.ToChar(";"));
-                            string[] strnVol = (transp[12] + vazios).Split(Convert.ToChar(";"));
-                            string[] strpesoL = (transp[13] + vazios).Split(Convert.ToChar(";"));
-                            string[] strpesoB = transp[14].Split(Convert.ToChar(";"));
-                            string[] strLacre = (transp[27] + vazios).Split(Convert.ToChar(";"));
+                            string[] strqVol = (transp[9] + vazios).Split(';');
+                            string[] strespVol = (transp[10] + vazios).Split(';');
+                            string[] strmarca = (transp[11] + vazios).Split(';');
+                            string[] strnVol = (transp[12] + vazios).Split(';');
+                            string[] strpesoL = (transp[13] + vazios).Split(';');
+                            string[] strpesoB = transp[14].Split(';');
+                            string[] strLacre = (transp[27] + vazios).Split(';');
                             for (int i = 0; i < strpesoB.Length; i++)
                             {
                                 if ((strqVol[i] + strespVol[i] + strmarca[i] + strnVol[i] + strpesoL[i] + strpesoB[i] + strLacre[i]) != string.Empty)
@@ -979,9 +979,9 @@ namespace nfec
                                 if (!string.IsNullOrEmpty(cobr[2])) writer.WriteLine("\t\t\t\t<vLiq>" + util.FormataValor(cobr[2], 2) + "</vLiq>");
                                 writer.WriteLine("\t\t\t</fat>");
                             }
-                            string[] strDupNumero = cobr[3].Split(Convert.ToChar(";"));
-                            string[] strDupVencimento = cobr[4].Split(Convert.ToChar(";"));
-                            string[] strDupValor = cobr[5].Split(Convert.ToChar(";"));
+                            string[] strDupNumero = cobr[3].Split(';');
+                            string[] strDupVencimento = cobr[4].Split(';');
+                            string[] strDupValor = cobr[5].Split(';');
                             for (int i = 0; i < strDupNumero.Length; i++)
                                 if (strDupNumero[i] != string.Empty)
                                 {

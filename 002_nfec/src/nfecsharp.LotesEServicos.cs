@@ -53,9 +53,9 @@ namespace nfec
                         // The first character of VerProc picks the documentation schema whose
                         // xs:documentation text explains each failing tag. For example, "3.10"
                         // selects leiauteNFe_v3.10.xsd.
-                        if (verProc.Substring(0, 1).ToString() == "2")
+                        if (verProc.Substring(0, 1) == "2")
                             xsdDoc = "leiauteNFe_v2.00.xsd";
-                        else if (verProc.Substring(0, 1).ToString() == "3")
+                        else if (verProc.Substring(0, 1) == "3")
                             xsdDoc = "leiauteNFe_v3.10.xsd";
                         else
                             retorno += util.MostrarMensagem("Falha ao identificar xsd de documentação (chave VerProc).", "NFeDLL - ValidarArquivoXML", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -201,10 +201,10 @@ namespace nfec
                         }
                         // UF and the totals vNF, vICMS and vST are copied as text from each
                         // invoice, with no reformatting.
-                        texto.Append("<UF>" + oNodes[i]["infNFe"]["dest"]["enderDest"]["UF"].InnerText.ToString() + "</UF>");
-                        texto.Append("<vNF>" + oNodes[i]["infNFe"]["total"]["ICMSTot"]["vNF"].InnerText.ToString() + "</vNF>");
-                        texto.Append("<vICMS>" + oNodes[i]["infNFe"]["total"]["ICMSTot"]["vICMS"].InnerText.ToString() + "</vICMS>");
-                        texto.Append("<vST>" + oNodes[i]["infNFe"]["total"]["ICMSTot"]["vST"].InnerText.ToString() + "</vST>");
+                        texto.Append("<UF>" + oNodes[i]["infNFe"]["dest"]["enderDest"]["UF"].InnerText + "</UF>");
+                        texto.Append("<vNF>" + oNodes[i]["infNFe"]["total"]["ICMSTot"]["vNF"].InnerText + "</vNF>");
+                        texto.Append("<vICMS>" + oNodes[i]["infNFe"]["total"]["ICMSTot"]["vICMS"].InnerText + "</vICMS>");
+                        texto.Append("<vST>" + oNodes[i]["infNFe"]["total"]["ICMSTot"]["vST"].InnerText + "</vST>");
                         texto.Append("</resNFe>");
                     }
 
@@ -250,7 +250,7 @@ namespace nfec
                     textoArquivo.Append("<indSinc>" + rkApp.GetValue("indSinc") + "</indSinc>");
 
                     // Empty entries are skipped, so a trailing ';' in pathNFe is harmless.
-                    string[] arquivosNFe = pathNFe.Split(Convert.ToChar(";"));
+                    string[] arquivosNFe = pathNFe.Split(';');
                     for (int i = 0; i < arquivosNFe.Length; i++) {
                         if (arquivosNFe[i] != string.Empty) {
                             // A missing file does not stop the lot. Its message is appended to the
@@ -420,7 +420,7 @@ namespace nfec
                 try {
                     retorno = objNFe.NfeRetAutorizacao(rkApp.GetValue("Ambiente").ToString(), rkApp.GetValue("NoSerieCertificado").ToString(), rkApp.GetValue("NFeRetAutorizacao").ToString().Trim(), nRec, rkApp.GetValue("AtivaTrace").ToString() == "1");
                 } catch (Exception eR) {
-                    retorno += util.MostrarMensagem("Erro 98 - NfeRetAutorização.\r\n" + eR.Message + "\r\n" + nRec.ToString(), "NF-e", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    retorno += util.MostrarMensagem("Erro 98 - NfeRetAutorização.\r\n" + eR.Message + "\r\n" + nRec, "NF-e", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     // Once the message has been shown, the result is replaced by a fixed code, so
                     // callers can test for "Erro 98".
                     retorno = "Erro 98";
@@ -439,7 +439,7 @@ namespace nfec
             try {
                 retorno = objNFe.NfeRetRecepcao(rkApp.GetValue("Ambiente").ToString(), rkApp.GetValue("NoSerieCertificado").ToString(), rkApp.GetValue("NfeRetRecepcao").ToString().Trim(), nRec, rkApp.GetValue("AtivaTrace").ToString() == "1");
             } catch (Exception eR) {
-                retorno += util.MostrarMensagem("Erro 98 - NfeRetRecepcao.\r\n" + eR.Message + "\r\n" + nRec.ToString(), "NF-e", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                retorno += util.MostrarMensagem("Erro 98 - NfeRetRecepcao.\r\n" + eR.Message + "\r\n" + nRec, "NF-e", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 retorno = "Erro 98";
             } finally {
                 rkApp.Close();
