@@ -27,7 +27,7 @@ namespace nfec
         /// </summary>
         public string ValidarArquivoXML(string pathArquivo, string schema, bool exbForm) {
             string retorno = string.Empty;
-            bool codError = false;
+            bool valido = false;
             #region validar licensa
             if (ValidaLicenca()) {
                 util objNFe = new util();
@@ -43,8 +43,8 @@ namespace nfec
 
                     // A true result means the file passed the schema, and "OK" is returned. On
                     // false, the error text is read from retFile.
-                    codError = objNFe.ValidarXML(pathArquivo, (rkApp.GetValue("PathPrincipal").ToString() == string.Empty ? Application.StartupPath : rkApp.GetValue("PathPrincipal").ToString()) + "\\nfe\\schemas\\" + schema);
-                    if (codError)
+                    valido = objNFe.ValidarXML(pathArquivo, (rkApp.GetValue("PathPrincipal").ToString() == string.Empty ? Application.StartupPath : rkApp.GetValue("PathPrincipal").ToString()) + "\\nfe\\schemas\\" + schema);
+                    if (valido)
                         retorno = "OK";
                     else if (File.Exists(retFile)) {
                         string verProc = rkApp.GetValue("VerProc").ToString();
@@ -492,11 +492,7 @@ namespace nfec
 
                 string nroSerieCertificado = util.ParametroConfig("NoSerieCertificado", "xxx");
                 string urlNfeRecepcaoDPEC = util.ParametroConfig("NfeRecepcaoDPEC", "");
-                string chkAtivaTrace = util.ParametroConfig("AtivaTrace", "");
-
-                bool chkAtivaTraceBool = false;
-                if (chkAtivaTrace == "1")
-                    chkAtivaTraceBool = true;
+                bool trace = util.ParametroConfig("AtivaTrace", "") == "1";
 
                 SCERecepcaoRFB objSCERecepcaoRFB = new SCERecepcaoRFB();
                 sceCabecMsg cabec = new sceCabecMsg();
@@ -514,19 +510,17 @@ namespace nfec
 
                 if (proxyuri != string.Empty && proxyu != string.Empty && proxys != string.Empty) {
                     // The password is masked in the trace dialog.
-                    if (chkAtivaTraceBool)
+                    if (trace)
                         System.Windows.Forms.MessageBox.Show("uri: " + proxyuri + "\r\n" + "Usuario: " + proxyu + "\r\n" + "Senha: " + "********", "Proxy", MessageBoxButtons.OK, MessageBoxIcon.Information);
 
                     System.Net.WebProxy myProxy = new System.Net.WebProxy();
-                    Uri newUri = new Uri(proxyuri);
-                    System.Net.NetworkCredential objTNetCrd = new System.Net.NetworkCredential(proxyu, proxys);
-                    myProxy.Address = newUri;
-                    myProxy.Credentials = objTNetCrd;
+                    myProxy.Address = new Uri(proxyuri);
+                    myProxy.Credentials = new System.Net.NetworkCredential(proxyu, proxys);
                     objSCERecepcaoRFB.Proxy = myProxy;
                 }
 
                 // The client certificate is chosen by the serial number stored in the registry.
-                objSCERecepcaoRFB.ClientCertificates.Add(objCert.BuscaNroSerie(nroSerieCertificado, false, chkAtivaTraceBool));
+                objSCERecepcaoRFB.ClientCertificates.Add(objCert.BuscaNroSerie(nroSerieCertificado, false, trace));
                 string xmlStr = string.Empty;
                 StreamReader sRead = new StreamReader(pathDPECXml);
                 while (sRead.Peek() >= 0) xmlStr += sRead.ReadLine();
@@ -534,7 +528,7 @@ namespace nfec
                 XmlDocument doc = new XmlDocument();
                 doc.LoadXml(xmlStr);
 
-                if (chkAtivaTraceBool)
+                if (trace)
                     System.Windows.Forms.MessageBox.Show(doc.DocumentElement.InnerXml, "Envio de Msg - SCERecepcaoRFB (Serviço de Contingência DPEC)");
 
                 XmlNode xnlResult = objSCERecepcaoRFB.sceRecepcaoDPEC(doc.DocumentElement);
@@ -545,7 +539,7 @@ namespace nfec
 
                 objSCERecepcaoRFB.Dispose();
 
-                if (chkAtivaTraceBool)
+                if (trace)
                     System.Windows.Forms.MessageBox.Show(xnlResult.InnerText, "Retorno de Msg - SCERecepcaoRFB (Serviço de Contingência DPEC)");
 
                 // The reply is saved as "<nRegDPEC>-rec.xml" under retornos, wrapped in retDPEC
