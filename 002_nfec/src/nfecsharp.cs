@@ -1009,7 +1009,7 @@ namespace nfec
                 util objCert = new util();
                 RegistryKey rkApp = Registry.CurrentUser.OpenSubKey("nfe", true);
 
-                string retorno1 = string.Empty;
+                string retorno = string.Empty;
                 // The stored value "xxx" means the certificate is chosen interactively, so it is
                 // passed through unchanged.
                 string serie = "xxx";
@@ -1028,14 +1028,14 @@ namespace nfec
                 try
                 {
 
-                    retorno1 = objCert.AssinarXML(pathArquivo, serie, tagURI);
+                    retorno = objCert.AssinarXML(pathArquivo, serie, tagURI);
 
                 }
                 catch (Exception objExc)
                 {
                     // On a signing error, the result is whatever util.MostrarMensagem returns
                     // after showing the error together with the file path.
-                    retorno1 = retorno1 + util.MostrarMensagem("Erro 95 - AssinarXMLNFe." + "\r\n" + objExc.Message + "\r\n" + pathArquivo, "NF-e", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    retorno = retorno + util.MostrarMensagem("Erro 95 - AssinarXMLNFe." + "\r\n" + objExc.Message + "\r\n" + pathArquivo, "NF-e", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
 
                 finally
@@ -1045,7 +1045,7 @@ namespace nfec
                     rkApp.Close();
                 }
 
-                return retorno1;
+                return retorno;
             }
             else return "Falha na assinatura.";
         }
